@@ -1,0 +1,6 @@
+using System;
+
+namespace SwUpdates
+{
+    public delegate void NotificationLevelChangedEventHandler(Object oSender);
+}

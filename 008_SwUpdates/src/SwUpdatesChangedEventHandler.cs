@@ -1,0 +1,6 @@
+using System;
+
+namespace SwUpdates
+{
+    public delegate void SwUpdatesChangedEventHandler(Object oSender, SwUpdatesChangedEventArgs e);
+}
