@@ -246,7 +246,7 @@ namespace libTMachInfo
             }
             else if (getValueType == eGetValue.GetSKU)
             {
-                sNameXPATH = @"/SysInfoWMI/TAIS/SKU";
+                sNameXPATH = @"/SysInfoWMI/DORRIVIA/SKU";
                 sNameXPATH = @"/SysInfoWMI/Win32_ComputerSystemProduct/Version";
             }
             else if (getValueType == eGetValue.GetOemString)
@@ -255,7 +255,7 @@ namespace libTMachInfo
             }
             else if (getValueType == eGetValue.GetCulture)
             {
-                sNameXPATH = @"/SysInfoWMI/TAIS/CultureInfo";
+                sNameXPATH = @"/SysInfoWMI/DORRIVIA/CultureInfo";
             }
             else if (getValueType == eGetValue.GetBiosVersion)
             {
@@ -264,7 +264,7 @@ namespace libTMachInfo
             else if (getValueType == eGetValue.GetOsVersion)
             {
                 sNameXPATH = @"/SysInfoWMI/Win32_OperatingSystem/CSDVersion";
-                sNameXPATH = @"/SysInfoWMI/TAIS/VerOS";
+                sNameXPATH = @"/SysInfoWMI/DORRIVIA/VerOS";
             }
             else if (getValueType == eGetValue.GetOsName)
             {

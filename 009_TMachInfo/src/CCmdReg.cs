@@ -31,20 +31,20 @@ namespace TMachInfo
             MapHKEY(ref sRegKey);
 
             sValue = "";
-            CMachInfo.ReturnCode rc = CMachInfo.ReturnCode.eFailed;
+            CMachInfo.ReturnCode rc = CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND;
 
             try
             {
                 Object obj = Registry.GetValue(sRegKey, sName, null);
                 if (obj != null)
                 {
-                    rc = CMachInfo.ReturnCode.eSucceeded;
+                    rc = CMachInfo.ReturnCode.RC_SUCCESS;
                     sValue = obj.ToString();
                 }
             }
             catch (Exception)
             {
-                rc = CMachInfo.ReturnCode.eFailed;
+                rc = CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND;
             }
 
             return rc;
@@ -54,7 +54,7 @@ namespace TMachInfo
         {
             MapHKEY(ref sRegKey);
 
-            CMachInfo.ReturnCode rc = CMachInfo.ReturnCode.eInvalidRegKeySpecified;
+            CMachInfo.ReturnCode rc = CMachInfo.ReturnCode.RC_ACCESS_DENIED;
 
             // Only keys below these roots may be written
             String[] rgsAllowedKeys = { @"HKEY_LOCAL_MACHINE\Software\Solvimex\TSU\TSS", @"HKEY_LOCAL_MACHINE\Software\Solvimex\TSU\Plugins" };
@@ -74,11 +74,11 @@ namespace TMachInfo
                 try
                 {
                     Registry.SetValue(sRegKey, sName, sValue, nRegType);
-                    rc = CMachInfo.ReturnCode.eSucceeded;
+                    rc = CMachInfo.ReturnCode.RC_SUCCESS;
                 }
                 catch (Exception)
                 {
-                    rc = CMachInfo.ReturnCode.eWriteFailed;
+                    rc = CMachInfo.ReturnCode.RC_FAILURE;
                 }
             }
             return rc;
@@ -88,7 +88,7 @@ namespace TMachInfo
         {
             MapHKEY(ref sRegKey);
 
-            CMachInfo.ReturnCode rc = CMachInfo.ReturnCode.eInvalidRegKeySpecified;
+            CMachInfo.ReturnCode rc = CMachInfo.ReturnCode.RC_ACCESS_DENIED;
 
             // Only values below these roots may be deleted
             String[] rgsAllowedKeys = { @"HKEY_LOCAL_MACHINE\SOFTWARE\Solvimex\TSU\TSS", @"HKEY_LOCAL_MACHINE\SOFTWARE\Solvimex\TSU\Plugins" };
@@ -110,11 +110,11 @@ namespace TMachInfo
                 {
                     RegistryKey key = Registry.LocalMachine.OpenSubKey(subkey, true);
                     key.DeleteValue(sName);
-                    rc = CMachInfo.ReturnCode.eSucceeded;
+                    rc = CMachInfo.ReturnCode.RC_SUCCESS;
                 }
                 catch (Exception)
                 {
-                    rc = CMachInfo.ReturnCode.eWriteFailed;
+                    rc = CMachInfo.ReturnCode.RC_FAILURE;
                 }
             }
             return rc;
@@ -122,7 +122,7 @@ namespace TMachInfo
 
         private CMachInfo.ReturnCode EnumElements(ref String[] rgsElements, String sRegKey, Boolean fSubKeys)
         {
-            CMachInfo.ReturnCode rc = CMachInfo.ReturnCode.eInvalidRegKeySpecified;
+            CMachInfo.ReturnCode rc = CMachInfo.ReturnCode.RC_ACCESS_DENIED;
 
             if (sRegKey.StartsWith(m_sRegKeyRoot, StringComparison.OrdinalIgnoreCase))
             {
@@ -149,18 +149,18 @@ namespace TMachInfo
                     // Convert the array list into a string array
                     rgsElements = (String[])sElements.ToArray(typeof(String));
 
-                    rc = CMachInfo.ReturnCode.eSucceeded;
+                    rc = CMachInfo.ReturnCode.RC_SUCCESS;
                 }
 
                     // If we open a registry key that does not exist, we end up throwing a NullReferenceException
                 catch (NullReferenceException)
                 {
-                    rc = CMachInfo.ReturnCode.eFailed;
+                    rc = CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND;
                 }
 
                 catch (Exception)
                 {
-                    rc = CMachInfo.ReturnCode.eWriteFailed;
+                    rc = CMachInfo.ReturnCode.RC_FAILURE;
                 }
             }
 

@@ -134,7 +134,7 @@ namespace TMachInfo
             string[] subKeys = null;
             CMachInfo.ReturnCode rc = cmdReg.EnumRegSubKeys(ref subKeys, S_ALERTS_REGPATH);
 
-            if (rc == CMachInfo.ReturnCode.SUCCESS)
+            if (rc == CMachInfo.ReturnCode.RC_SUCCESS)
             {
                 // 'subKeys' is an array of string items each representing the registry alert item name (or alertID)
                 foreach (var alert in subKeys)
@@ -211,7 +211,7 @@ namespace TMachInfo
             string[] subKeys = null;
             CMachInfo.ReturnCode rc = cmdReg.EnumRegSubKeys(ref subKeys, S_SWUPDATES_REGPATH);
 
-            if (rc == CMachInfo.ReturnCode.SUCCESS)
+            if (rc == CMachInfo.ReturnCode.RC_SUCCESS)
             {
                 // 'subKeys' is an array of string items each representing the registry swupdates item name (or swupdateID)
                 foreach (var swUpdate in subKeys)
