@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Text;
+using System.Xml;
 using libTMachInfo;
 using Microsoft.Win32;
 
@@ -22,6 +23,9 @@ namespace TMachInfo
         private const String S_REGKEY_RUN = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
         private const String S_RUN_NAME = "TSS";
         private const String S_XPATH_OEMSTRING = @"/SysInfoWMI/Win32_ComputerSystem/OEMStringArray/String";
+        private const String S_XPATH_MODEL = @"/SysInfoWMI/Win32_ComputerSystemProduct/Name";
+        private const String S_XPATH_SERNUM = @"/SysInfoWMI/Win32_ComputerSystemProduct/IdentifyingNumber";
+        private const String S_UPDATES_CACHE_FILE = "UpdatesXML.cache";
 
         private CSockUDP m_sockUDP;
         private String m_sInfoWMI;
@@ -170,6 +174,8 @@ namespace TMachInfo
                     return CMachInfo.ReturnCode.RC_SUCCESS;
                 case "Enable.Run":
                     return EnableRun(Boolean.Parse(rgsParam[0]));
+                case "Get.UpdatesXML":
+                    return GetUpdatesXML(Boolean.Parse(rgsParam[0]), ref rgsResult);
                 default:
                     return CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND;
             }
@@ -201,6 +207,62 @@ namespace TMachInfo
             {
                 return CMachInfo.ReturnCode.RC_ACCESS_DENIED;
             }
+        }
+
+        /// <summary>
+        /// Fetch the update feed for this machine from the update server (setting sUpdatesURL), or serve the cached one.
+        /// A good feed is cached, the reported item states are saved and the health settings and log posting follow it.
+        /// </summary>
+        private CMachInfo.ReturnCode GetUpdatesXML(bool fIgnoreCache, ref String[] rgsResult)
+        {
+            String sPathCache = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, S_UPDATES_CACHE_FILE);
+            if (!fIgnoreCache && File.Exists(sPathCache))
+                return Found(ref rgsResult, File.ReadAllText(sPathCache, Encoding.UTF8));
+
+            CCmdGet cmdGet = new CCmdGet();
+            String sNumSer = cmdGet.GetValueWMI(S_XPATH_SERNUM, m_sInfoWMI) ?? "";
+            String sNumPart = CMachInfo.ExtractPartNumFromOemString(cmdGet.GetValueWMI(S_XPATH_OEMSTRING, m_sInfoWMI) ?? "");
+            ClientBehavior clientBehavior = new ClientBehavior();
+            clientBehavior.ProcessPluginData();
+
+            String sUpdatesXML;
+            try
+            {
+                WebClient wc = new WebClient();
+                wc.Encoding = Encoding.UTF8;
+                if (m_sProxyURI != null)
+                {
+                    wc.Proxy = new WebProxy(m_sProxyURI);
+                }
+                wc.QueryString["sModel"] = cmdGet.GetValueWMI(S_XPATH_MODEL, m_sInfoWMI) ?? "";
+                wc.QueryString["sSerNum"] = sNumSer;
+                wc.QueryString["sPartNum"] = sNumPart;
+                wc.QueryString["sCulture"] = m_sCultureInfo;
+                wc.QueryString["sItems"] = clientBehavior.BuildQueryString();
+                sUpdatesXML = wc.DownloadString((String)Registry.GetValue(S_REGKEY_UPDATES, "sUpdatesURL", null));
+            }
+            catch (Exception)
+            {
+                return CMachInfo.ReturnCode.RC_UPDATES_NETWORK_ERROR;
+            }
+
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(sUpdatesXML);
+            }
+            catch (XmlException)
+            {
+                return CMachInfo.ReturnCode.RC_UPDATES_VERIFY_ERROR;
+            }
+
+            File.WriteAllText(sPathCache, sUpdatesXML, Encoding.UTF8);
+            clientBehavior.SaveLastReportedItemStates();
+            CHealthUpdate healthUpdate = new CHealthUpdate();
+            healthUpdate.SetHealthUpdateUrlFromXml(sUpdatesXML, sNumPart, sNumSer);
+            healthUpdate.PostLogFilesIfEnabled(sNumPart, sNumSer);
+            return Found(ref rgsResult, sUpdatesXML);
         }
 
         /// <summary>
