@@ -80,7 +80,7 @@ namespace Alerts
 		{
 			switch ( bRefresh )
 			{
-			case ActionCode.N_VIEWPORT_EXITING_FLY_OUT:
+			case ActionCode.BACKGROUND_RESOLUTION_CHANGED:
 				{
 					// need to redisplay, in case details have been modified
 					// by plugin settings for remove old alerts from display
@@ -88,13 +88,13 @@ namespace Alerts
 				}
 				break;
 
-			case ActionCode.N_HOST_APPLICATION_SIZED_OUT:
+			case ActionCode.BACKGROUND_MINIMIZED:
 				{
 					m_wbDetails.Visibility = Visibility.Collapsed;
 				}
 				break;
 
-			case ActionCode.N_HOST_APPLICATION_SIZED_IN:
+			case ActionCode.BACKGROUND:
 				{
 					m_wbDetails.Visibility = m_wbLastVisibilityState;
 				}
@@ -111,7 +111,7 @@ namespace Alerts
 			tsTracer.TraceInformation("[Stop] ==>");
 
 			uint rc = 0;
-			if (ActionCode.N_SUSPENDED == bSuspend)
+			if (ActionCode.SUSPEND == bSuspend)
 			{
 				rc = m_wbDetails.TssStop();
 			}

@@ -77,7 +77,7 @@ namespace BasicInfo {
 
     public override uint Init(IPluginContainer picContainerApp) {
       tsTracer.TraceInformation("[Init] ==> picContainerApp [{0}]", picContainerApp);
-      UInt32 nRC = (uint) ErrorCodes.EC_None;
+      UInt32 nRC = (uint) ReturnCode.Success;
 
       try {
         InitStateCheck();
@@ -99,7 +99,7 @@ namespace BasicInfo {
       }
       catch (Exception ex) {
         tsTracer.TraceEvent(TraceEventType.Error, 0, "{0}", ex);
-        nRC = (uint) ErrorCodes.EC_Unexpected;
+        nRC = (uint) ReturnCode.CriticalError;
       }
 
       tsTracer.TraceInformation("[Init] <== nRC [{0}]", nRC);
@@ -133,27 +133,27 @@ namespace BasicInfo {
     /// </summary>
     private void ReadSystemInfo() {
       CMachInfo tmachInfo = new CMachInfo();
-      CMachInfo.ReturnCode rc = CMachInfo.ReturnCode.Success;
+      CMachInfo.ReturnCode rc = CMachInfo.ReturnCode.RC_SUCCESS;
 
-      rc = tmachInfo.GetValue(out m_sModel, CMachInfo.eGetValue.MiModel);
-      if (rc != CMachInfo.ReturnCode.Success) {
+      rc = tmachInfo.GetValue(out m_sModel, CMachInfo.eGetValue.GetModel);
+      if (rc != CMachInfo.ReturnCode.RC_SUCCESS) {
         m_sModel = String.Empty;
       }
 
-      rc = tmachInfo.GetValue(out m_sSerial, CMachInfo.eGetValue.MiSerialNo);
-      if (rc != CMachInfo.ReturnCode.Success) {
+      rc = tmachInfo.GetValue(out m_sSerial, CMachInfo.eGetValue.GetSerialNum);
+      if (rc != CMachInfo.ReturnCode.RC_SUCCESS) {
         m_sSerial = String.Empty;
       }
 
-      rc = tmachInfo.GetValue(out m_sPartNum, CMachInfo.eGetValue.MiPartNo);
-      if (rc != CMachInfo.ReturnCode.Success) {
+      rc = tmachInfo.GetValue(out m_sPartNum, CMachInfo.eGetValue.GetSKU);
+      if (rc != CMachInfo.ReturnCode.RC_SUCCESS) {
         m_sPartNum = String.Empty;
       }
 
       // The return codes are not checked here, so these keep whatever GetValue wrote to the out
       // parameter.
-      tmachInfo.GetValue(out m_sOsName, CMachInfo.eGetValue.OsInfoName);
-      tmachInfo.GetValue(out m_sOsServicePack, CMachInfo.eGetValue.OsInfoServicePack);
+      tmachInfo.GetValue(out m_sOsName, CMachInfo.eGetValue.GetOsName);
+      tmachInfo.GetValue(out m_sOsServicePack, CMachInfo.eGetValue.GetOsServicePack);
     }
 
     private void ReadLastUpdateDate() {
@@ -161,10 +161,10 @@ namespace BasicInfo {
       CMachInfo.ReturnCode rcRR;
       string sLastCheckForUpdates = String.Empty;
 
-      // KeyNotFoundFailure is treated like Success, so the out value is kept in that case; any
+      // RC_RESOURCE_NOT_FOUND is treated like RC_SUCCESS, so the out value is kept in that case; any
       // other failure clears the string.
       rcRR = tmachInfo.ReadRegistry(out sLastCheckForUpdates, @"HKLM\SOFTWARE\Solvimex\TSU\TSS", "LastCheckForUpdates");
-      if (rcRR != CMachInfo.ReturnCode.Success && rcRR != CMachInfo.ReturnCode.KeyNotFoundFailure) {
+      if (rcRR != CMachInfo.ReturnCode.RC_SUCCESS && rcRR != CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND) {
         sLastCheckForUpdates = String.Empty;
       }
 
@@ -208,11 +208,11 @@ namespace BasicInfo {
     }
 
     /// <summary>
-    /// The server data is only traced and otherwise ignored; the result is always EC_None.
+    /// The server data is only traced and otherwise ignored; the result is always Success.
     /// </summary>
     public override uint ProcessServerData(string sServerData) {
       tsTracer.TraceInformation("[ProcessServerData] ==> sServerData [{0}]", sServerData);
-      UInt32 nRC = (uint) ErrorCodes.EC_None;
+      UInt32 nRC = (uint) ReturnCode.Success;
 
       tsTracer.TraceInformation("[ProcessServerData] <==");
       return nRC;
@@ -223,9 +223,9 @@ namespace BasicInfo {
 
     public override uint RefreshUI() {
       // Acts only while running and after a non-empty model has been read. Only the update date is
-      // re-read, not the system info. Errors are logged, and EC_None is always returned.
+      // re-read, not the system info. Errors are logged, and Success is always returned.
       try {
-        if (State == RunState.STATE_RUN &&
+        if (State == RunState.STARTED &&
             !String.IsNullOrEmpty(m_sModel)) {
           ReadLastUpdateDate();
           OnBasicInfoChanged();
@@ -235,21 +235,21 @@ namespace BasicInfo {
         tsTracer.TraceEvent(TraceEventType.Error, 0, "{0}", ex);
       }
 
-      return (uint) ErrorCodes.EC_None;
+      return (uint) ReturnCode.Success;
     }
 
     public override uint Start() {
       tsTracer.TraceInformation("[Start] ==>");
 
-      UInt32 nRC = (uint) ErrorCodes.EC_None;
+      UInt32 nRC = (uint) ReturnCode.Success;
       try {
         // If base.Start throws, the worker is not started and the exception's code is returned.
         nRC = base.Start();
         // RunWorkerAsync throws InvalidOperationException on a busy worker, so a second Start
-        // returns EC_Device_Busy instead, replacing the base result.
+        // returns Busy instead, replacing the base result.
         if (m_bgwPrimaryWorker.IsBusy) {
           tsTracer.TraceEvent(TraceEventType.Warning, 0, "Background worker thread is already running!");
-          nRC = (uint) ErrorCodes.EC_Device_Busy;
+          nRC = (uint) ReturnCode.Busy;
         }
         else {
           tsTracer.TraceInformation("Starting background worker thread...");
@@ -262,7 +262,7 @@ namespace BasicInfo {
       }
       catch (Exception ex) {
         tsTracer.TraceEvent(TraceEventType.Error, 0, "{0}", ex);
-        nRC = (uint) ErrorCodes.EC_Unexpected;
+        nRC = (uint) ReturnCode.CriticalError;
       }
 
       tsTracer.TraceInformation("[Start] <== nRC [{0}]", nRC);
@@ -272,7 +272,7 @@ namespace BasicInfo {
     public override uint Stop(ActionCode bSuspend) {
       tsTracer.TraceInformation("[Stop] ==>");
 
-      UInt32 nRC = (uint) ErrorCodes.EC_None;
+      UInt32 nRC = (uint) ReturnCode.Success;
       try {
         nRC = base.Stop(bSuspend);
         // CancelAsync only requests cancellation; the current run still finishes, and its
@@ -288,7 +288,7 @@ namespace BasicInfo {
       }
       catch (Exception ex) {
         tsTracer.TraceEvent(TraceEventType.Error, 0, "{0}", ex);
-        nRC = (uint) ErrorCodes.EC_Unexpected;
+        nRC = (uint) ReturnCode.CriticalError;
       }
 
       tsTracer.TraceInformation("[Stop] <== nRC [{0}]", nRC);

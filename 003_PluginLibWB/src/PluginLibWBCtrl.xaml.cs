@@ -147,6 +147,16 @@ namespace PluginLibWB
 			return 0; // Success
 		}
 
+		// Shows the browser window anew over the control, e.g. after the host's layout or display changed.
+		public void TssRefresh()
+		{
+			if ((null != m_wbWindow) && m_started)
+			{
+				OnParentWindowLocationChanged();
+				m_wbWindow.Visibility = this.IsVisible ? Visibility.Visible : Visibility.Hidden;
+			}
+		}
+
 		public PluginLibWBCtrl()
 		{
 			this.InitializeComponent();

@@ -124,6 +124,70 @@ namespace BitsLib
                             out string pVal);
         void GetProgress(out BG_FILE_PROGRESS pVal);
     }
+
+    // Methods in the vtable order of bits.h, up to the last one used (SetNoProgressTimeout)
+    [ComImport(), InterfaceType(ComInterfaceType.InterfaceIsIUnknown),
+        Guid("37668D37-507E-4160-9316-26306D150B12")]
+    internal interface IBackgroundCopyJob
+    {
+        void AddFileSet(UInt32 cFileCount,
+                            [In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)]
+                            BG_FILE_INFO[] pFileSet);
+        void AddFile([MarshalAs(UnmanagedType.LPWStr)] string RemoteUrl,
+                            [MarshalAs(UnmanagedType.LPWStr)] string LocalName);
+        void EnumFiles([MarshalAs(UnmanagedType.IUnknown)]
+                            out object pEnum);
+        void Suspend();
+        void Resume();
+        void Cancel();
+        void Complete();
+        void GetId(out Guid pVal);
+        void GetType(out BG_JOB_TYPE pVal);
+        void GetProgress(out BG_JOB_PROGRESS pVal);
+        void GetTimes(out BG_JOB_TIMES pVal);
+        void GetState(out BG_JOB_STATE pVal);
+        void GetError([MarshalAs(UnmanagedType.Interface)]
+                            out IBackgroundCopyError ppError);
+        void GetOwner([MarshalAs(UnmanagedType.LPWStr)]
+                            out string pVal);
+        void SetDisplayName([MarshalAs(UnmanagedType.LPWStr)] string Val);
+        void GetDisplayName([MarshalAs(UnmanagedType.LPWStr)]
+                            out string pVal);
+        void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string Val);
+        void GetDescription([MarshalAs(UnmanagedType.LPWStr)]
+                            out string pVal);
+        void SetPriority(BG_JOB_PRIORITY Val);
+        void GetPriority(out BG_JOB_PRIORITY pVal);
+        void SetNotifyFlags(UInt32 Val);
+        void GetNotifyFlags(out UInt32 pVal);
+        void SetNotifyInterface([MarshalAs(UnmanagedType.IUnknown)] object Val);
+        void GetNotifyInterface([MarshalAs(UnmanagedType.IUnknown)]
+                            out object pVal);
+        void SetMinimumRetryDelay(UInt32 Seconds);
+        void GetMinimumRetryDelay(out UInt32 Seconds);
+        void SetNoProgressTimeout(UInt32 Seconds);
+    }
+
+    // Methods in the vtable order of bits.h, up to the last one used (GetJob)
+    [ComImport(), InterfaceType(ComInterfaceType.InterfaceIsIUnknown),
+        Guid("5CE34C0D-0DC9-4C1F-897C-DAA1B78CEE7C")]
+    internal interface IBackgroundCopyManager
+    {
+        void CreateJob([MarshalAs(UnmanagedType.LPWStr)] string DisplayName,
+                            BG_JOB_TYPE Type,
+                            out Guid pJobId,
+                            [MarshalAs(UnmanagedType.Interface)]
+                            out IBackgroundCopyJob ppJob);
+        void GetJob(ref Guid jobID,
+                            [MarshalAs(UnmanagedType.Interface)]
+                            out IBackgroundCopyJob ppJob);
+    }
+
+    // The BITS coclass (CLSID_BackgroundCopyManager)
+    [ComImport(), Guid("4991D34B-80A1-4291-83B6-3328366B9097")]
+    internal class BackgroundCopyManager
+    {
+    }
     #endregion IBackgroundCopyXxx Interfaces
 
     #region BITSXXX structure declarations

@@ -5,6 +5,7 @@ using System.ComponentModel;
  
 using PluginLib;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using libTMachInfo;
 
 namespace PCHealthInfo
@@ -48,6 +49,7 @@ namespace PCHealthInfo
                 }
 
                 LoadPersistData();
+                SetTabImage();
 
                 if (!m_bHealthDataTransfer.HasValue && !PCHealthTxEnabled())
                 {
@@ -96,6 +98,9 @@ namespace PCHealthInfo
         {
             tsTracer.TraceInformation("[SetTabImage] ==> m_bHealthDataTransfer [{0}]", m_bHealthDataTransfer);
 
+            string sImage = (m_bHealthDataTransfer == true) ? S_TAB_IMAGE_ENABLED : S_TAB_IMAGE_DISABLED;
+            m_bmTabImage = new BitmapImage(new Uri(S_TAB_IMAGE_PATH + sImage));
+
             tsTracer.TraceInformation("[SetTabImage] <==");
         }
 
@@ -125,7 +130,7 @@ namespace PCHealthInfo
             try
             {
                 CMachInfo machInfo = new CMachInfo();
-                machInfo.GetHealthTxEnabled(ref bEnabled);
+                machInfo.GetHealthTxEnabled(out bEnabled);
             }
             catch (Exception ex)
             {
@@ -142,7 +147,7 @@ namespace PCHealthInfo
 
             int nEnabled = 0;
             CMachInfo machInfo = new CMachInfo();
-            machInfo.ReadRegistry(ref nEnabled, @"HKLM\Software\Solvimex\TPHM", "Active");
+            machInfo.ReadRegistry(out nEnabled, @"HKLM\Software\Solvimex\TPHM", "Active");
             bool bEnabled = nEnabled == 2;
 
             tsTracer.TraceInformation("[PCHealthEnabled] <== bEnabled [{0}]", bEnabled);
@@ -156,7 +161,7 @@ namespace PCHealthInfo
             int nPersist = 0;
 
             m_bHealthDataTransfer = null;
-            ReadProperty(S_SETTINGS, S_AGREEMENT_ACCEPTED, ref nPersist);
+            ReadProperty(S_SETTINGS, S_AGREEMENT_ACCEPTED, out nPersist);
 
             if (nPersist == 1)
             {
@@ -178,7 +183,7 @@ namespace PCHealthInfo
             string sRegistryPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVIMEX\TPHM";
             string sRegistryKey = @"DisplayName";
             CMachInfo machInfo = new CMachInfo();         
-            machInfo.ReadRegistry( ref sVal, sRegistryPath , sRegistryKey );
+            machInfo.ReadRegistry( out sVal, sRegistryPath , sRegistryKey );
 
             bool bIsPCHM = false;
 
@@ -222,7 +227,7 @@ namespace PCHealthInfo
                 if (m_bgwPrimaryWorker.IsBusy)
                 {
                     tsTracer.TraceEvent(TraceEventType.Warning, 0, "Background worker thread is already running!");
-                    nRC = (uint)ReturnCode.WaitOperationPending;
+                    nRC = (uint)ReturnCode.Busy;
                 }
                 else
                 {
@@ -330,6 +335,11 @@ namespace PCHealthInfo
         private const string S_AGREEMENT_ACCEPTED = "HealthDataTransfer";
         private Boolean? m_bHealthDataTransfer = false;
         #endregion
+
+        // Tab images, by the state of the health data transfer
+        private const string S_TAB_IMAGE_PATH = "pack://application:,,,/PCHealthInfo;component/src/Images/";
+        private const string S_TAB_IMAGE_ENABLED = "TabDataTxEnabled.png";
+        private const string S_TAB_IMAGE_DISABLED = "TabDataTxDisabled.png";
          
         // A background worker to manage long running asychronous operations.
         BackgroundWorker m_bgwPrimaryWorker = null;

@@ -95,15 +95,15 @@ namespace SwUpdates
         {
             switch (bRefresh)
             {
-                case ActionCode.ACTIVE_REFRESH:
+                case ActionCode.BACKGROUND_RESOLUTION_CHANGED:
                     m_wbDetails.TssRefresh();
                     break;
 
-                case ActionCode.INACTIVE_REFRESH:
+                case ActionCode.BACKGROUND_MINIMIZED:
                     m_wbDetails.Visibility = Visibility.Collapsed;
                     break;
 
-                case ActionCode.REFRESH:
+                case ActionCode.BACKGROUND:
                     m_wbDetails.Visibility = m_wbLastVisibilityState;
                     break;
             }
@@ -112,9 +112,9 @@ namespace SwUpdates
         public override uint Stop(ActionCode bSuspend)
         {
             tsTracer.TraceInformation("[Stop] ==>");
-            uint nRC = (uint)ReturnCode.SUCCESS;
+            uint nRC = (uint)ReturnCode.Success;
 
-            if (bSuspend == ActionCode.CONNECT)
+            if (bSuspend == ActionCode.SUSPEND)
             {
                 nRC = m_wbDetails.TssStop();
             }
@@ -517,7 +517,7 @@ namespace SwUpdates
                     sMsgBoxMsg = String.Format(Properties.Resources.DownloadFailedMsg, sErrorMsg);
 
                     m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, sMsgBoxMsg,
-                        SeverityLevel.ERROR, bShowMsgBox);
+                        SeverityLevel.Error, bShowMsgBox);
                 }
             }
             else
@@ -706,12 +706,12 @@ namespace SwUpdates
             catch (PluginException ePX)
             {
                 m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, ePX.Message,
-                                ePX.Code == ReturnCode.SUCCESS ?
-                                    SeverityLevel.STATUS_INFORMATION : SeverityLevel.ERROR);
+                                ePX.Code == ReturnCode.Success ?
+                                    SeverityLevel.Info : SeverityLevel.Error);
             }
             catch (Exception eX)
             {
-                m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, eX.Message, SeverityLevel.ERROR);
+                m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, eX.Message, SeverityLevel.Error);
             }
 
             tsTracer.TraceInformation("[InitiateDownload] <==");
@@ -724,7 +724,7 @@ namespace SwUpdates
             if (!m_picContainerApp.Visible())
             {
                 m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, Properties.Resources.CheckInstallProgress,
-                    SeverityLevel.STATUS_INFORMATION, false);
+                    SeverityLevel.Info, false);
             }
 
             m_piInstaller = new PackageInstaller(listSwUpdates, this, m_piSwUpdates);
@@ -773,7 +773,7 @@ namespace SwUpdates
                 if (m_piSwUpdates.ManualInstallRequred)
                 {
                     m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, Properties.Resources.InstallUpdatesIndividually,
-                        SeverityLevel.STATUS_INFORMATION);
+                        SeverityLevel.Info);
                 }
  
                 // If the installer says there were no errors, verify the installation directly.
@@ -785,12 +785,12 @@ namespace SwUpdates
                     if (m_picContainerApp.Visible())
                     {
                         string sMsgText = Properties.Resources.InstallFailure + "\n" + Properties.Resources.PleaseReboot;
-                        m_piSwUpdates.DisplayMessage(sMsgCaption, sMsgText, SeverityLevel.WARNING);
+                        m_piSwUpdates.DisplayMessage(sMsgCaption, sMsgText, SeverityLevel.Warning);
                     }
                     else
                     {
-                        m_piSwUpdates.DisplayMessage(sMsgCaption, Properties.Resources.InstallFailure, SeverityLevel.WARNING);
-                        m_piSwUpdates.DisplayMessage(sMsgCaption, Properties.Resources.PleaseReboot, SeverityLevel.WARNING);
+                        m_piSwUpdates.DisplayMessage(sMsgCaption, Properties.Resources.InstallFailure, SeverityLevel.Warning);
+                        m_piSwUpdates.DisplayMessage(sMsgCaption, Properties.Resources.PleaseReboot, SeverityLevel.Warning);
                     }
                 }
             }
@@ -832,11 +832,11 @@ namespace SwUpdates
             {
                 switch (args.Change)
                 {
-                    case SwUpdatesChangedEventArgs.ChangeType.N_IGNORE:
+                    case SwUpdatesChangedEventArgs.ChangeType.N_UPDATE_IGNORED:
                         RemoveSwUpdate(args.SwUpdate);
                         break;
 
-                    case SwUpdatesChangedEventArgs.ChangeType.N_PROCESS:
+                    case SwUpdatesChangedEventArgs.ChangeType.N_UPDATE_UNIGNORED:
                         AddSwUpdate(args.SwUpdate);
                         break;
 
@@ -1013,7 +1013,7 @@ namespace SwUpdates
             }
             catch (Exception eX)
             {
-                m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, eX.Message, SeverityLevel.ERROR);
+                m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, eX.Message, SeverityLevel.Error);
             }
 
             tsTracer.TraceInformation("[InstallAll_Click] <==");
@@ -1032,7 +1032,7 @@ namespace SwUpdates
                 m_piInstaller.CancelledByUser = true;
                 m_piSwUpdates.ResetInstaller();
                 m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, Properties.Resources.InstallCancelled,
-                                SeverityLevel.STATUS_INFORMATION, true);
+                                SeverityLevel.Info, true);
             }
 
             tsTracer.TraceInformation("[Cancel_Click] <==");
@@ -1065,7 +1065,7 @@ namespace SwUpdates
             }
             catch (Exception eX)
             {
-                m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, eX.Message, SeverityLevel.ERROR);
+                m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, eX.Message, SeverityLevel.Error);
             }
 
             tsTracer.TraceInformation("[Install_Click] <==");

@@ -293,7 +293,7 @@ namespace SwUpdates
                 //
                 //  Show General Failure Status
                 //
-                m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, w32ex.Message, m_bCancelledByUser ? SeverityLevel.Information : SeverityLevel.Error);
+                m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, w32ex.Message, m_bCancelledByUser ? SeverityLevel.Info : SeverityLevel.Error);
 
             }
             catch (Exception ex)

@@ -123,6 +123,7 @@ namespace SwUpdates
 			set
 			{
 				m_nNotificationLevel = value;
+				WriteProperty(S_SETTINGS, S_NOTIFICATION_LEVEL, (int)value);
 			}
 		}
 		public string NotificationLevelAsString
@@ -286,7 +287,7 @@ namespace SwUpdates
 												  SwUpdates.Properties.Resources.PluginCaption,
 												  SwUpdates.Properties.Resources.ThereAreUninstalledCriticalUpdates,
 												  UserMessageFlags.PM_ADD_TO_SYSTEM_TRAY,
-												  SeverityLevel.SL_WARNING);
+												  SeverityLevel.Warning);
 			}
 
 			tsTracer.TraceInformation("[CheckForCriticalItems] <==");
@@ -323,7 +324,7 @@ namespace SwUpdates
 				libTMachInfo.CMachInfo machInfo = new libTMachInfo.CMachInfo();
 
 				libTMachInfo.CMachInfo.ReturnCode nSC = machInfo.DeleteFile(sPackageFilePath);
-				ServiceCodeConvert(nSC, ReturnCode.N_SUCCESS);
+				ServiceCodeConvert(nSC, ReturnCode.Success);
 			}
 			catch (Exception e)
 			{
@@ -336,7 +337,7 @@ namespace SwUpdates
 					sMsg += "\n" + sPackageFilePath;
 					DisplayMessage(SwUpdates.Properties.Resources.PluginCaption,
 								   sMsg,
-								   SeverityLevel.SL_WARNING);
+								   SeverityLevel.Warning);
 				}
 			}
 
@@ -683,7 +684,7 @@ namespace SwUpdates
 									0,
 									"[PublishExtConsumerData] Exception! [{0}]",
 									e.Message);
-				EventLoggerCallback(SeverityLevel.SL_WARNING, e.ToString());
+				EventLoggerCallback(SeverityLevel.Warning, e.ToString());
 			}
 
 			tsTracer.TraceInformation("[PublishExtConsumerData] <== bPublished [{0}]", bPublished);
@@ -879,7 +880,7 @@ namespace SwUpdates
 													  SwUpdates.Properties.Resources.PluginCaption ,  
 													  sUserMsg,
 													  UserMessageFlags.PM_ADD_TO_SYSTEM_TRAY,
-													  SeverityLevel.SL_INFO);
+													  SeverityLevel.Info);
 				}
 			}
 
@@ -929,7 +930,7 @@ namespace SwUpdates
 			string[] asAllSubKeys = null;
 			libTMachInfo.CMachInfo.ReturnCode nSC = machInfo.EnumRegSubKeys(out asAllSubKeys, RegPath + @"\" + S_DATA_ITEMS);
 
-			ReturnCode nRC = ServiceCodeConvert(nSC, /* not found key -> nRC zero */ ReturnCode.N_PROPERTY_KEY_NOT_FOUND);
+			ReturnCode nRC = ServiceCodeConvert(nSC, /* not found key -> nRC zero */ ReturnCode.PropertyKeyNotFound);
 			if (nSC == 0)
 			{
 				foreach (string sUpdateID in asAllSubKeys)
@@ -983,13 +984,26 @@ namespace SwUpdates
 			int nDownloadTimeout = 0;
 			ReturnCode nRC = ReadProperty( S_SETTINGS, S_DOWNLOAD_TIMEOUT, out nDownloadTimeout );
 
-			if ( nRC == ReturnCode.N_SUCCESS )
+			if ( nRC == ReturnCode.Success )
 			{
 				nDownloadTimeout = Math.Max( nDownloadTimeout, 60 );
 				m_nDownloadTimeout = (uint)nDownloadTimeout;
 			}
 
 			tsTracer.TraceInformation("m_nDownloadTimeout = [{0}]", m_nDownloadTimeout );
+
+			//
+			// notification level (written by the settings page):
+			//
+			int nNotificationLevel = 0;
+			nRC = ReadProperty( S_SETTINGS, S_NOTIFICATION_LEVEL, out nNotificationLevel );
+
+			if ( nRC == ReturnCode.Success )
+			{
+				m_nNotificationLevel = (NotificationLevelType)nNotificationLevel;
+			}
+
+			tsTracer.TraceInformation("m_nNotificationLevel = [{0}]", m_nNotificationLevel );
 
 			tsTracer.TraceInformation("[LoadPersistData] <==");
 		}
@@ -1057,7 +1071,7 @@ namespace SwUpdates
 										0,
 										"Background worker thread is running! Call Stop() method first.");
 
-					nRC = (uint)ReturnCode.N_BGWORKER_ERROR;
+					nRC = (uint)ReturnCode.Busy;
 				}
 				else
 				{
@@ -1085,7 +1099,7 @@ namespace SwUpdates
 
 			if (sServerData.Length == 0)
 			{
-				PluginException e = new PluginException(ReturnCode.N_EMPTY_DATA_FROM_SERVER,
+				PluginException e = new PluginException(ReturnCode.EmptyDataFromServer,
 														"sServerData cannot be empty!");
 				throw e;
 			}
@@ -1101,7 +1115,7 @@ namespace SwUpdates
 
 					if (!processor.ReadXmlData())
 					{
-						PluginException e = new PluginException(ReturnCode.N_XML_ERROR,
+						PluginException e = new PluginException(ReturnCode.XmlError,
 																"Invalid server XML data!");
 						throw e;
 					}
@@ -1132,7 +1146,7 @@ namespace SwUpdates
 				string sErrMsg = string.Format("Error processing Software Update XML data [{0}]",
 											   e.Message);
 
-				EventLoggerCallback(SeverityLevel.SL_ERROR, sErrMsg);
+				EventLoggerCallback(SeverityLevel.Error, sErrMsg);
 			}
 			finally
 			{
@@ -1218,7 +1232,7 @@ namespace SwUpdates
 				if (m_bgwFilterSwUpdatesPrimary.IsBusy == true || m_bgwFilterSwUpdatesSecondary.IsBusy == true)
 				{
 					tsTracer.TraceEvent(TraceEventType.Warning, 0, "A background worker thread is already running!");
-					nRC = (uint)ReturnCode.N_BGWORKER_ERROR;
+					nRC = (uint)ReturnCode.Busy;
 				}
 				else
 				{

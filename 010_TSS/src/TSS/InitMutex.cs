@@ -36,6 +36,7 @@ namespace TSS
             {
                 m_mutexInitializing.ReleaseMutex();
                 m_mutexInitializing.Close();
+                m_mutexInitializing = null;
             }
         }
 

@@ -1456,7 +1456,7 @@ namespace TSS
             {
                 if (!AccessAgreementAccepted)
                 {
-                    throw new PluginException(ReturnCode.ERROR, "Privacy agreement not accepted.");
+                    throw new PluginException(ReturnCode.CriticalError, "Privacy agreement not accepted.");
                 }
 
                 // Retrieve Gabai update data
@@ -1465,7 +1465,7 @@ namespace TSS
                 CMachInfo.ReturnCode nRc = tmi.GetUpdateXML(out sServerData, false);
 
                 CheckServiceRc(nRc, "[StartPlugins]");
-                if (nRc == CMachInfo.ReturnCode.TMACHINFO_SUCCESS && sServerData != "")
+                if (nRc == CMachInfo.ReturnCode.RC_SUCCESS && sServerData != "")
                 {
                     m_dtCheckForCriticalItems = DateTime.Now.AddMinutes(m_cnCriticalItemCheckInterval);
 
@@ -1642,7 +1642,7 @@ namespace TSS
             string strBuild;
             CMachInfo.ReturnCode nRc = tmi.ReadRegistry(out strBuild, @"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVIMEX\LansaDex", "CurrentVersion");
 
-            if (nRc == CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+            if (nRc == CMachInfo.ReturnCode.RC_SUCCESS)
             {
                 Title = Title + " " + strBuild;
             }
@@ -1756,7 +1756,7 @@ namespace TSS
                     m_bAllowQuit = true;
                     this.Close();
                 }
-                else if (PrivacyForm.PrivacyResult.Agree == dialogPrivacy.Result)
+                else if (PrivacyForm.PrivacyResult.Accept == dialogPrivacy.Result)
                 {
                     bRetVal = true;
                     m_bAccessAgreementAccepted = true;
@@ -1861,7 +1861,7 @@ namespace TSS
             CMachInfo.ReturnCode nRc = tmi.ReadRegistry(out strRegEntry, @"HKLM\Software\Microsoft\Windows\CurrentVersion\Setup\State", "ImageState");
             CheckServiceRc(nRc, "[CheckAuditMode]");
 
-            if (nRc == CMachInfo.ReturnCode.TMACHINFO_SUCCESS && strRegEntry != "IMAGE_STATE_COMPLETE")
+            if (nRc == CMachInfo.ReturnCode.RC_SUCCESS && strRegEntry != "IMAGE_STATE_COMPLETE")
             {
                 bRetVal = true;
             }
@@ -1886,35 +1886,35 @@ namespace TSS
 
             switch (nRc)
             {
-                case CMachInfo.ReturnCode.TMACHINFO_SUCCESS:
+                case CMachInfo.ReturnCode.RC_SUCCESS:
                     sMsg.Append("Success");
                     break;
 
-                case CMachInfo.ReturnCode.TMACHINFO_RESOURCE_NOT_FOUND:
+                case CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND:
                     sMsg.Append("Resource Not Found");
                     break;
 
-                case CMachInfo.ReturnCode.TMACHINFO_ACCESS_DENIED:
+                case CMachInfo.ReturnCode.RC_ACCESS_DENIED:
                     sMsg.Append("Access Denied");
                     break;
 
-                case CMachInfo.ReturnCode.TMACHINFO_FAIL:
+                case CMachInfo.ReturnCode.RC_FAILURE:
                     sMsg.Append("Failure");
                     break;
 
-                case CMachInfo.ReturnCode.TMACHINFO_COMM_ERROR:
+                case CMachInfo.ReturnCode.RC_SERVICE_COMM_ERROR:
                     sMsg.Append("Communication Error");
                     break;
 
-                case CMachInfo.ReturnCode.TMACHINFO_SERVICE_UNAVAILABLE:
+                case CMachInfo.ReturnCode.RC_SERVICE_UNAVAILABLE:
                     sMsg.Append("Service Unavailable");
                     break;
 
-                case CMachInfo.ReturnCode.TMACHINFO_NETWORK_ERROR:
+                case CMachInfo.ReturnCode.RC_UPDATES_NETWORK_ERROR:
                     sMsg.Append("Network Error");
                     break;
 
-                case CMachInfo.ReturnCode.TMACHINFO_UF_VERIFY_ERR:
+                case CMachInfo.ReturnCode.RC_UPDATES_VERIFY_ERROR:
                     sMsg.Append("Update File Verification Error");
                     break;
 
@@ -1923,7 +1923,7 @@ namespace TSS
                     break;
             }
 
-            if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+            if (nRc != CMachInfo.ReturnCode.RC_SUCCESS)
             {
                 ErrorLog(null, SeverityLevel.Warning, sMsg.ToString());
             }
@@ -1954,7 +1954,7 @@ namespace TSS
                     string Result;
                     CMachInfo tmi = new CMachInfo();
                     CMachInfo.ReturnCode nRc = tmi.GetManufacturer(out Result);
-                    bRetVal = (nRc == CMachInfo.ReturnCode.TMACHINFO_SUCCESS);
+                    bRetVal = (nRc == CMachInfo.ReturnCode.RC_SUCCESS);
                 }
             }
             catch (Exception e)
@@ -1995,7 +1995,7 @@ namespace TSS
 
             string Manufacturer = "";
             nRc = tmi.GetManufacturer(out Manufacturer);
-            if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+            if (nRc != CMachInfo.ReturnCode.RC_SUCCESS)
             {
                 CheckServiceRc(nRc, "[GetManufacturer]");
                 bRetVal = false;
@@ -2028,44 +2028,44 @@ namespace TSS
                 DateTime wpTime = new DateTime(2001, 01, 1);
 
                 nRc = tmi.GetRegion(out m_sRegion);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS)
                 {
                     CheckServiceRc(nRc, "[ReadSettings] GetRegion");
                     throw new Exception("Call to service failed with " + nRc.ToString());
                 }
 
-                nRc = tmi.GetValue(out m_sModel, CMachInfo.eGetValue.MODEL);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+                nRc = tmi.GetValue(out m_sModel, CMachInfo.eGetValue.GetModel);
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS)
                 {
                     CheckServiceRc(nRc, "[ReadSettings] GetModel");
                     throw new Exception("Call to service failed with " + nRc.ToString());
                 }
 
-                nRc = tmi.GetValue(out m_sSerial, CMachInfo.eGetValue.SERNUM);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+                nRc = tmi.GetValue(out m_sSerial, CMachInfo.eGetValue.GetSerialNum);
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS)
                 {
                     CheckServiceRc(nRc, "[ReadSettings] GetSerialNum");
                     throw new Exception("Call to service failed with " + nRc.ToString());
                 }
 
-                nRc = tmi.GetValue(out m_sPartNum, CMachInfo.eGetValue.SKU);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+                nRc = tmi.GetValue(out m_sPartNum, CMachInfo.eGetValue.GetSKU);
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS)
                 {
                     CheckServiceRc(nRc, "[ReadSettings] GetSKU");
                     throw new Exception("Call to service failed with " + nRc.ToString());
                 }
 
-                tmi.GetValue(out m_sOsName, CMachInfo.eGetValue.OSNAME);
-                tmi.GetValue(out m_sOsServicePack, CMachInfo.eGetValue.OSVERSION);
+                tmi.GetValue(out m_sOsName, CMachInfo.eGetValue.GetOsName);
+                tmi.GetValue(out m_sOsServicePack, CMachInfo.eGetValue.GetOsVersion);
 
                 string strDate = "";
                 nRc = tmi.GetFirstBootDate(out m_dtFirstServiceDate);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS ||
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS ||
                     m_dtFirstServiceDate == wpTime)
                 {
                     nRc = tmi.ReadRegistry(out strDate, m_csRegKey, m_csFirstServiceDate);
-                    if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS &&
-                        nRc != CMachInfo.ReturnCode.TMACHINFO_RESOURCE_NOT_FOUND)
+                    if (nRc != CMachInfo.ReturnCode.RC_SUCCESS &&
+                        nRc != CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND)
                     {
                         CheckServiceRc(nRc, "[ReadSettings] FirstServiceDate");
                         throw new Exception("Call to service failed with " + nRc.ToString());
@@ -2083,8 +2083,8 @@ namespace TSS
                 }
                 strDate = "";
                 nRc = tmi.ReadRegistry(out strDate, m_csRegKey, m_csNextActionDate);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS &&
-                    nRc != CMachInfo.ReturnCode.TMACHINFO_RESOURCE_NOT_FOUND)
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS &&
+                    nRc != CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND)
                 {
                     CheckServiceRc(nRc, "[ReadSettings] NextActionDate");
                     throw new Exception("Call to service failed with " + nRc.ToString());
@@ -2103,8 +2103,8 @@ namespace TSS
 
                 strDate = "";
                 nRc = tmi.ReadRegistry(out strDate, m_csRegKey, m_csLastCheckForUpdates);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS &&
-                    nRc != CMachInfo.ReturnCode.TMACHINFO_RESOURCE_NOT_FOUND)
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS &&
+                    nRc != CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND)
                 {
                     CheckServiceRc(nRc, "[ReadSettings] LastCheckForUpdates");
                     throw new Exception("Call to service failed with " + nRc.ToString());
@@ -2122,8 +2122,8 @@ namespace TSS
 
                 strDate = "";
                 nRc = tmi.ReadRegistry(out strDate, m_csRegKey, m_csFirstCheckForUpdates);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS &&
-                    nRc != CMachInfo.ReturnCode.TMACHINFO_RESOURCE_NOT_FOUND)
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS &&
+                    nRc != CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND)
                 {
                     CheckServiceRc(nRc, "[ReadSettings] FirstCheckForUpdates");
                     throw new Exception("Call to service failed with " + nRc.ToString());
@@ -2141,14 +2141,14 @@ namespace TSS
 
                 int nRetryCount = 0;
                 nRc = tmi.ReadRegistry(out nRetryCount, m_csRegKey, m_csUpdateRetryCount);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS &&
-                    nRc != CMachInfo.ReturnCode.TMACHINFO_RESOURCE_NOT_FOUND)
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS &&
+                    nRc != CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND)
                 {
                     CheckServiceRc(nRc, "[ReadSettings] UpdateRetryCount");
                     throw new Exception("Call to service failed with " + nRc.ToString());
                 }
 
-                if (nRc == CMachInfo.ReturnCode.TMACHINFO_RESOURCE_NOT_FOUND)
+                if (nRc == CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND)
                 {
                     m_nUpdateRetryCount = 0;
                 }
@@ -2159,8 +2159,8 @@ namespace TSS
 
                 int nTSSOOBEActivated = 0;
                 nRc = tmi.ReadRegistry(out nTSSOOBEActivated, m_csTSSOOBEActivatedPath, m_csTSSOOBEActivatedValue);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS &&
-                    nRc != CMachInfo.ReturnCode.TMACHINFO_RESOURCE_NOT_FOUND)
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS &&
+                    nRc != CMachInfo.ReturnCode.RC_RESOURCE_NOT_FOUND)
                 {
                     CheckServiceRc(nRc, "[ReadSettings] TSS OOBE Activated");
                     throw new Exception("Call to service failed with " + nRc.ToString());
@@ -2170,7 +2170,7 @@ namespace TSS
 
                 string sServerData = "";
                 nRc = tmi.GetUpdateXML(out sServerData, false);
-                if (nRc == CMachInfo.ReturnCode.TMACHINFO_SUCCESS && sServerData != "")
+                if (nRc == CMachInfo.ReturnCode.RC_SUCCESS && sServerData != "")
                 {
                     m_nBgCheckInterval = GetBgCheckIntervalFromXml(sServerData);
                 }
@@ -2336,7 +2336,7 @@ namespace TSS
                 // Support legacy method of regkey for privacy flag
                 string strDate = "";
                 nRc = tmi.ReadRegistry(out strDate, m_csRegKey, m_csPrivacyAgreementAcceptedDate);
-                if (nRc == CMachInfo.ReturnCode.TMACHINFO_SUCCESS && strDate.Length > 0)
+                if (nRc == CMachInfo.ReturnCode.RC_SUCCESS && strDate.Length > 0)
                 {
                     tmi.DeleteRegistry(m_csRegKey, m_csPrivacyAgreementAcceptedDate);
 
@@ -2391,7 +2391,7 @@ namespace TSS
 
         private CMachInfo.ReturnCode GetUpdateXmlFromServer(out string sServerData)
         {
-            CMachInfo.ReturnCode nRc = CMachInfo.ReturnCode.TMACHINFO_FAIL;
+            CMachInfo.ReturnCode nRc = CMachInfo.ReturnCode.RC_FAILURE;
             sServerData = "";
 
             foreach (Plugin p in m_aPlugins)
@@ -2417,7 +2417,7 @@ namespace TSS
                 CheckServiceRc(nRc, "[RetrieveGabaiUpdates] SetProxyURI");
             }
 
-            if (nRc == CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+            if (nRc == CMachInfo.ReturnCode.RC_SUCCESS)
             {
                 nRc = tmi.GetUpdateXML(out sServerData, true);
                 CheckServiceRc(nRc, "[GetUpdateXmlFromServer] GetUpdateXML Invoked By User");
@@ -2429,18 +2429,18 @@ namespace TSS
         private void RetrieveGabaiUpdates(bool bInvokedByUser)
         {
             this.Cursor = Cursors.Wait;
-            CMachInfo.ReturnCode nRc = CMachInfo.ReturnCode.TMACHINFO_FAIL;
+            CMachInfo.ReturnCode nRc = CMachInfo.ReturnCode.RC_FAILURE;
             string sServerData = "";
 
             if (bInvokedByUser)
             {
                 nRc = GetUpdateXmlFromServer(out sServerData);
-                if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+                if (nRc != CMachInfo.ReturnCode.RC_SUCCESS)
                 {
                     string title = TSS.Properties.Resources.ApplicationTitle;
                     string strMsg;
 
-                    if (nRc == CMachInfo.ReturnCode.TMACHINFO_SERVICE_UNAVAILABLE)
+                    if (nRc == CMachInfo.ReturnCode.RC_SERVICE_UNAVAILABLE)
                     {
                         strMsg = TSS.Properties.Resources.ReadSettingsFailed;
                     }
@@ -2454,7 +2454,7 @@ namespace TSS
             }
             else
             {
-                nRc = CMachInfo.ReturnCode.TMACHINFO_FAIL;
+                nRc = CMachInfo.ReturnCode.RC_FAILURE;
                 if (CheckExpiration(true))
                 {
                     m_nExitCode = ExitCode.TSSIsExpired;
@@ -2466,7 +2466,7 @@ namespace TSS
                 if (Sens.NetworkIsConnected)
                 {
                     nRc = GetUpdateXmlFromServer(out sServerData);
-                    if (nRc != CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+                    if (nRc != CMachInfo.ReturnCode.RC_SUCCESS)
                     {
                         ++m_nUpdateRetryCount;
 
@@ -2487,7 +2487,7 @@ namespace TSS
                 }
             }
 
-            if(nRc == CMachInfo.ReturnCode.TMACHINFO_SUCCESS)
+            if(nRc == CMachInfo.ReturnCode.RC_SUCCESS)
             {
                 m_nBgCheckInterval = GetBgCheckIntervalFromXml(sServerData);
 

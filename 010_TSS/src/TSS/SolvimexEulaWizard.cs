@@ -24,7 +24,7 @@ namespace TSS
 
             CMachInfo.ReturnCode rc = mi.ReadRegistry(out nTEWExist,
                 sTEWPath, "TEWExist");
-            bool bRetVal = (rc == CMachInfo.ReturnCode.OK && nTEWExist == 1);
+            bool bRetVal = (rc == CMachInfo.ReturnCode.RC_SUCCESS && nTEWExist == 1);
             return bRetVal;
         }
 
@@ -66,7 +66,7 @@ namespace TSS
                 CMachInfo mi = new CMachInfo();
 
                 CMachInfo.ReturnCode rc = mi.WriteRegistryDword(sTEWStatePath, "TSS", nAccepted);
-                bRetVal = (rc == CMachInfo.ReturnCode.OK);
+                bRetVal = (rc == CMachInfo.ReturnCode.RC_SUCCESS);
             }
             return bRetVal;
         }

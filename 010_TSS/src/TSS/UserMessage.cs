@@ -14,9 +14,6 @@ using System.Diagnostics;
 using System.ServiceProcess;
 
 using PluginLib;
-using TMachInfo;
-using TMachInfo.Sensor;
-using TMachInfo.Utils;
 
 namespace TSS
 {

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using FilterLib;
+using PluginLib;
+using PrivotixXmlData;
+using Xunit;
+
+namespace Tests
+{
+    public class PrivotixXmlDataTests
+    {
+        public static readonly string FeedXml = File.ReadAllText(Path.Combine(ServiceFixture.StubsDir, "feed.xml"));
+
+        public static Processor Read(string sXml, Processor.InterestedInItem interested, List<string> listLog)
+        {
+            Processor processor = new Processor();
+            Assert.True(processor.CreateXmlReader(sXml));
+            processor.InterestedInItemCallback = interested;
+            processor.EventLoggerCallback = (nLevel, sMsg) => listLog.Add(nLevel + " " + sMsg);
+            processor.ReadXmlData();
+            processor.CloseXmlReader();
+            return processor;
+        }
+
+        [Fact]
+        public void SampleFeedGivesDateUpdatesAlertsAndDepends()
+        {
+            var listLog = new List<string>();
+            Processor processor = Read(FeedXml, null, listLog);
+
+            Assert.Empty(listLog);
+            Assert.Equal(new DateTime(2026, 3, 2, 9, 0, 0), processor.PublishDate.ToUniversalTime());
+            Assert.Equal(3, processor.SwUpdatesList.Count);
+            SwUpdate swu = processor.SwUpdatesList[0];
+            Assert.Equal("{B3C1E9A0-5D7F-4E2A-8C11-2F4A6B8D0E11}", swu.DataId);
+            Assert.Equal("BIOS Update 1.70", swu.Name);
+            Assert.Equal("1.70", swu.Version);
+            Assert.Equal(SwUpdate.CategoryType.OTHER, swu.Category);
+            Assert.True(swu.Critical && swu.RebootReq);
+            Assert.Equal(new DateTime(2026, 2, 26, 8, 0, 0), swu.Posted.Value.ToUniversalTime());
+            Assert.Equal("<p>Improves battery life and fixes a wake-up fault.</p>", swu.HtmlDesc);
+            Assert.Equal("http://127.0.0.1:8093/packages/bios170.exe", swu.PackageUrl);
+            Assert.Equal(new byte[] { 0x0c, 0xc1, 0x75, 0xb9 }, swu.PackageHash.Take(4));
+            Assert.Equal(16, swu.PackageHash.Length);
+            Assert.Equal(1048576u, swu.PackageSize);
+            Assert.Equal("-s", swu.SetupArgs);
+            Assert.Equal("{6A1D6C52-0F3E-4C4B-9A51-1E2B7C0D5A01}", swu.DependsShow);
+            Assert.Equal(SwUpdate.CategoryType.OSUI, processor.SwUpdatesList[1].Category);
+            Assert.False(processor.SwUpdatesList[1].Critical || processor.SwUpdatesList[1].RebootReq);
+
+            // a critical update counts as uninstalled while it applies and is neither installed nor ignored
+            Assert.False(swu.UninstalledCritical);
+            swu.DependenciesMet = true;
+            Assert.True(swu.UninstalledCritical);
+            swu.Installed = true;
+            Assert.False(swu.UninstalledCritical);
+
+            Assert.Equal(2, processor.AlertsList.Count);
+            Alert alt = processor.AlertsList[0];
+            Assert.Equal("Battery recall check", alt.Name);
+            Assert.True(alt.Critical);
+            Assert.False(alt.Marketing);
+            Assert.Contains("recalled", alt.HtmlDesc);
+            Assert.Equal(new DateTime(2026, 3, 1, 8, 0, 0), alt.Updated.Value.ToUniversalTime());
+            Assert.True(processor.AlertsList[1].Marketing);
+            Assert.Null(processor.AlertsList[1].Updated);
+
+            Assert.Equal(2, processor.MachDependsList.Count);
+            Assert.Equal("/SysInfoWMI/Win32_ComputerSystemProduct/Name", processor.MachDependsList[0].WmiXPath);
+        }
+
+        [Fact]
+        public void DeclinedItemsAreSkipped()
+        {
+            var listAsked = new List<string>();
+            Processor processor = Read(FeedXml, s => { listAsked.Add(s); return s == "swupdate" || s == "machine_depends"; }, new List<string>());
+
+            Assert.Equal(new[] { "alert", "machine_depends", "swupdate" }, listAsked.Distinct().OrderBy(s => s));
+            Assert.Equal(3, processor.SwUpdatesList.Count);
+            Assert.Equal(2, processor.MachDependsList.Count);
+            Assert.Empty(processor.AlertsList);
+        }
+
+        [Fact]
+        public void MalformedFeedReachesEventLogger()
+        {
+            var listLog = new List<string>();
+            Processor processor = new Processor();
+            processor.CreateXmlReader(FeedXml.Substring(0, FeedXml.Length / 2));
+            processor.EventLoggerCallback = (nLevel, sMsg) => listLog.Add(nLevel + " " + sMsg);
+
+            Assert.False(processor.ReadXmlData());
+            processor.CloseXmlReader();
+            Assert.Single(listLog);
+            Assert.StartsWith(SeverityLevel.Error.ToString(), listLog[0]);
+        }
+
+        [Fact]
+        public void PublishedRssReadsBack()
+        {
+            string sPath = Path.Combine(Path.GetTempPath(), "SwUpdateItems-" + Guid.NewGuid() + ".xml");
+            DateTime dtPub = new DateTime(2026, 3, 4, 10, 30, 0, DateTimeKind.Local);
+            RssXmlPublisher publisher = new RssXmlPublisher(dtPub, sPath);
+            publisher.BeginPublishing("generated by a test", "1.0", "Items", "Items that apply.");
+            publisher.WriteChannelItem("Software Update Data Item: A", new Dictionary<string, string> { { "type", "swupdate" }, { "data_id", "{A}" } });
+            publisher.WriteChannelItem("Software Update Data Item: B", new Dictionary<string, string> { { "type", "swupdate" }, { "data_id", "{B}" } });
+            publisher.EndPublishing();
+
+            var listLog = new List<string>();
+            Processor processor = Read(File.ReadAllText(sPath), null, listLog);
+            File.Delete(sPath);
+
+            Assert.Empty(listLog);
+            Assert.Equal(dtPub, processor.PublishDate);
+            Assert.Equal(new[] { "{A}", "{B}" }, processor.SwUpdatesList.Select(swu => swu.DataId));
+            Assert.Equal("Software Update Data Item: B", processor.SwUpdatesList[1].Name);
+        }
+    }
+
+    [Collection("service")]
+    public class FilterDependsTests
+    {
+        [Fact]
+        public void CheckDependsFollowsTheMachine()
+        {
+            Processor processor = PrivotixXmlDataTests.Read(PrivotixXmlDataTests.FeedXml, null, new List<string>());
+            var dictMachDepends = processor.MachDependsList.ToDictionary(md => md.DataId);
+            var listLog = new List<string>();
+            FilterDepends filter = new FilterDepends();
+            filter.EventLoggerCallback = (nLevel, sMsg) => listLog.Add(nLevel + " " + sMsg);
+
+            // model "Model S215" meets the first; the OS is not Windows 7; no depends: shown
+            Assert.True(filter.CheckDepends(processor.SwUpdatesList[0].DependsShow, dictMachDepends));
+            Assert.False(filter.CheckDepends(processor.SwUpdatesList[2].DependsShow, dictMachDepends));
+            Assert.True(filter.CheckDepends(processor.SwUpdatesList[1].DependsShow, dictMachDepends));
+            Assert.Empty(listLog);
+
+            // an id the feed doesn't define is not met, and logged
+            Assert.False(filter.CheckDepends("{unknown}", dictMachDepends));
+            Assert.Single(listLog);
+        }
+    }
+}
