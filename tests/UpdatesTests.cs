@@ -5,7 +5,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using libTMachInfo;
 using Microsoft.Win32;
 using Xunit;
@@ -124,6 +126,40 @@ namespace Tests
             Assert.Equal(RC.RC_SUCCESS, m_tmi.GetUpdateXML(out sXml, false));
             Assert.Equal(m_sFeed, sXml);
             Assert.Equal(RC.RC_UPDATES_NETWORK_ERROR, m_tmi.GetUpdateXML(out sXml, true));
+        }
+
+        [Fact]
+        public void FeedIsFetchedThroughProxy()
+        {
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            Registry.SetValue(S_HKLM + @"SOFTWARE\Solvimex\TSU\Updates", "sUpdatesURL", "http://updates.example/feed");
+            Assert.Equal(RC.RC_SUCCESS, m_tmi.SetProxyURI("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port + "/"));
+            try
+            {
+                Task<string> tRequestLine = Task.Run(() =>
+                {
+                    using (TcpClient client = proxy.AcceptTcpClient())
+                    using (StreamReader sr = new StreamReader(client.GetStream()))
+                    {
+                        string sLine = sr.ReadLine();
+                        while (sr.ReadLine() != "") { }
+                        byte[] rgbFeed = Encoding.UTF8.GetBytes(m_sFeed);
+                        byte[] rgbHead = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: " + rgbFeed.Length + "\r\n\r\n");
+                        client.GetStream().Write(rgbHead, 0, rgbHead.Length);
+                        client.GetStream().Write(rgbFeed, 0, rgbFeed.Length);
+                        return sLine;
+                    }
+                });
+                string sXml;
+                Assert.Equal(RC.RC_SUCCESS, m_tmi.GetUpdateXML(out sXml, true));
+                Assert.StartsWith("GET http://updates.example/feed?sModel=", tRequestLine.Result);
+            }
+            finally
+            {
+                m_tmi.SetProxyURI("");
+                proxy.Stop();
+            }
         }
 
         [Fact]

@@ -41,9 +41,9 @@ namespace PluginLib
     public enum ReturnCode : uint
     {
         Success             = 0,
-        PropertyKeyNotFound = 1,
-        CriticalError       = 2,
+        CriticalError,
         Busy,
+        PropertyKeyNotFound,
         FileInvalid,
         XmlError,
         EmptyDataFromServer,
