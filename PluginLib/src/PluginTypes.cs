@@ -41,9 +41,9 @@ namespace PluginLib
     public enum ReturnCode : uint
     {
         Success             = 0,
-        CriticalError,
+        PropertyKeyNotFound = 1,
+        CriticalError       = 2,      // also the plug-ins' literal 2 for an unexpected error
         Busy,
-        PropertyKeyNotFound,
         FileInvalid,
         XmlError,
         EmptyDataFromServer,
