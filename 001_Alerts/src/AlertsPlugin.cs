@@ -560,9 +560,6 @@ namespace Alerts
 					m_bgwFilterAlerts.CancelAsync();
 				}
 
-				// TSS closes without a Save: keep what was viewed or deleted since the last one.
-				Save();
-
 				m_dictAlerts.Clear();
 				m_dictMachDepends.Clear();
 			}

@@ -277,6 +277,10 @@ namespace TSS
                             }
 
                             EnableBgCheckTimer (false);
+                            foreach (Plugin p in m_aPlugins)
+                            {
+                                p.Save();
+                            }
                             StopPlugins (ActionCode.NONE);
                             SaveSettings();
 
