@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Reflection;
+using System.Resources;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests
@@ -10,6 +13,32 @@ namespace Tests
     public class TssTests
     {
         private static readonly Assembly s_asmTss = Assembly.Load("TSS");
+        private static readonly string s_sRepoDir = Path.GetDirectoryName(ServiceFixture.StubsDir);
+        private static readonly string s_sTssDir = Path.Combine(s_sRepoDir, "010_TSS", "bin", "Debug", "net48");
+
+        [Fact]
+        public void ServiceIsBuiltBesideTss()
+        {
+            // The service's log-on Run entry names TSS.exe in the service's own folder.
+            foreach (string sFile in new[] { "TSS.exe", "TMachInfo.exe", "TMachInfo.exe.config", "libTMachInfo.dll", "libHealth.dll" })
+            {
+                Assert.True(File.Exists(Path.Combine(s_sTssDir, sFile)), sFile);
+            }
+        }
+
+        [Fact]
+        public void AlertsHomePageLabelsResolveFromBuiltResources()
+        {
+            string sXaml = File.ReadAllText(Path.Combine(s_sRepoDir, "001_Alerts", "src", "HomePage.xaml"));
+            Assembly asmAlerts = Assembly.LoadFrom(Path.Combine(s_sTssDir, "Plugins", "Alerts.dll"));
+            ResourceManager rm = new ResourceManager("Alerts.Properties.Resources", asmAlerts);
+            foreach (string sName in new[] { "m_lblHome", "m_lblSettings", "m_lblAlertList", "m_btnDelete" })
+            {
+                Match m = Regex.Match(sXaml, "x:Name=\"" + sName + "\"[^>]*Content=\"\\{x:Static props:Resources\\.(\\w+)\\}\"");
+                Assert.True(m.Success, sName);
+                Assert.False(String.IsNullOrEmpty(rm.GetString(m.Groups[1].Value)), sName);
+            }
+        }
 
         [Fact]
         public void SecondInstanceIsRefusedAndInitEndsOnce()

@@ -136,6 +136,7 @@ namespace PluginLibWB
 				m_wbWindow.m_webbrowser.Visibility = Visibility.Hidden;
 				m_wbWindow.m_bAllowClose = true;
 				m_wbWindow.Close();
+				m_wbWindow = null;	// a closed window can't be shown again: the next start makes a new one
 
 				m_started = false;
 			}

@@ -1,7 +1,9 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Diagnostics;
 using PluginLib;
+using PrivotixXmlData;
 
 namespace SwUpdates
 {
@@ -60,6 +62,19 @@ namespace SwUpdates
             }
 
             tsTracer.TraceInformation("[NotificationLevel_Checked] <==");
+        }
+
+        // Brings the ignored software updates back into the home page's list.
+        private void Restore_Click(object sender, RoutedEventArgs e)
+        {
+            tsTracer.TraceInformation("[Restore_Click] ==>");
+
+            foreach (SwUpdate swu in m_piSwUpdates.SwUpdatesList.Where(c => c.Ignore).ToList())
+            {
+                m_piSwUpdates.IgnoreSwUpdate(this, swu, false);
+            }
+
+            tsTracer.TraceInformation("[Restore_Click] <==");
         }
 
         private void Home_LinkClicked(object sender, RoutedEventArgs e)

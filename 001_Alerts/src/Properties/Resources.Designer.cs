@@ -61,11 +61,29 @@ namespace Alerts.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Alerts for this computer:.
+        /// </summary>
+        public static string AlertListLbl {
+            get {
+                return ResourceManager.GetString("AlertListLbl", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Critical alert.
         /// </summary>
         public static string CriticalAlertMsg {
             get {
                 return ResourceManager.GetString("CriticalAlertMsg", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Delete.
+        /// </summary>
+        public static string DeleteLbl {
+            get {
+                return ResourceManager.GetString("DeleteLbl", resourceCulture);
             }
         }
         
@@ -156,6 +174,15 @@ namespace Alerts.Properties {
         public static string RestoreDeletedLbl {
             get {
                 return ResourceManager.GetString("RestoreDeletedLbl", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Settings.
+        /// </summary>
+        public static string SettingsLbl {
+            get {
+                return ResourceManager.GetString("SettingsLbl", resourceCulture);
             }
         }
         

@@ -46,6 +46,12 @@ namespace SwUpdates.ResxSettingsPage {
             }
         }
         
+        public static string m_btnRestore_Text {
+            get {
+                return ResourceManager.GetString(nameof(m_btnRestore_Text), resourceCulture);
+            }
+        }
+        
         public static string m_lblHome_Text {
             get {
                 return ResourceManager.GetString(nameof(m_lblHome_Text), resourceCulture);

@@ -830,6 +830,10 @@ namespace TSS
                         handled = true;
                         break;
 
+                    case 0x0218: // WM_POWERBROADCAST
+                        PowerBroadcastHandler(wParam.ToInt32());
+                        break;
+
                     case 0x0401: // window changed (WM_USER + 1)
                         UpdateWindowsPosition();
                         this.MaxWidth += 1;
