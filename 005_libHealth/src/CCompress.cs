@@ -78,12 +78,13 @@ namespace libHealth {
 		public void DecompressFile(string sPathDec, string filePathGZip)
 		{
 			FileStream sourceFile = File.OpenRead(filePathGZip);
-			FileStream destFile = File.Create(sPathDec);
+			FileStream destFile = null;
 			GZipStream fileCompressor = null; 
 			byte[] tempBuffer = new byte[sourceFile.Length];
 
 			try
 			{
+				destFile = File.Create(sPathDec);
 				fileCompressor = new GZipStream(sourceFile, CompressionMode.Decompress, false);
 				int byteRead;
 				while ((byteRead = fileCompressor.Read(tempBuffer, 0, tempBuffer.Length)) > 0)
@@ -93,37 +94,56 @@ namespace libHealth {
 			}
 			catch (Exception /*exc*/)
 			{
+				// no truncated output is left behind, and the caller learns of the failure
+				if (destFile != null) {
+					destFile.Close();
+					File.Delete(sPathDec);
+				}
+				throw;
 			}
 			finally
 			{
 				sourceFile.Close();
-				destFile.Close();
-				fileCompressor.Close();
+				if (destFile != null) {
+					destFile.Close();
+				}
+				if (fileCompressor != null) {
+					fileCompressor.Close();
+				}
 			}
 		}
 
 		public void CompressFile(string sPathSrc)
 		{
 			FileStream sourceFile = File.OpenRead(sPathSrc);			
-			FileStream destFile = File.Create(sPathSrc + @".gzip");
+			FileStream destFile = null;
 			GZipStream compressedFile = null;
 			
 			try
 			{
+				destFile = File.Create(sPathSrc + @".gzip");
 				byte[] rgbBufOrig = new byte[sourceFile.Length];
 				sourceFile.Read(rgbBufOrig, 0, rgbBufOrig.Length);
 
 				compressedFile = new GZipStream(destFile, CompressionMode.Compress);
 				compressedFile.Write(rgbBufOrig, 0, rgbBufOrig.Length);
+				compressedFile.Close();
 			}
 			catch (Exception /*exc*/)
 			{
+				// no partial archive is left behind, and the caller learns of the failure
+				if (destFile != null) {
+					destFile.Close();
+					File.Delete(sPathSrc + @".gzip");
+				}
+				throw;
 			}
 			finally
 			{
-				compressedFile.Close();
 				sourceFile.Close();
-				destFile.Close();
+				if (destFile != null) {
+					destFile.Close();
+				}
 			}			
 		}
 		

@@ -19,11 +19,12 @@ namespace libHealth
 		{
 			bool fIsTphmActive = false;
 			try {
-				RegistryKey rkTphmOME = Registry.LocalMachine.OpenSubKey(m_sSubKeyTPHM);
-				if (rkTphmOME != null) {
-					object _o = rkTphmOME.GetValue("Active", "0");
-					int nVal = int.Parse(_o.ToString());
-					fIsTphmActive = (nVal == 2);
+				using (RegistryKey rkTphmOME = Registry.LocalMachine.OpenSubKey(m_sSubKeyTPHM)) {
+					if (rkTphmOME != null) {
+						object _o = rkTphmOME.GetValue("Active", "0");
+						int nVal = int.Parse(_o.ToString());
+						fIsTphmActive = (nVal == 2);
+					}
 				}
 			}
 			catch (Exception /*exc*/) {
@@ -60,13 +61,14 @@ namespace libHealth
 		{
 			bool fOk = false;
 			try {				
-				RegistryKey rkTphmOME = Registry.LocalMachine.OpenSubKey(m_sSubKeyTPHM);
-				if (rkTphmOME != null) {
-					// get the path to the working TPHM log files
-					object objPath = rkTphmOME.GetValue("SysDayPath");
-					if (objPath != null) {
-						sDirLogFiles = objPath.ToString();			
-						fOk = true;
+				using (RegistryKey rkTphmOME = Registry.LocalMachine.OpenSubKey(m_sSubKeyTPHM)) {
+					if (rkTphmOME != null) {
+						// get the path to the working TPHM log files
+						object objPath = rkTphmOME.GetValue("SysDayPath");
+						if (objPath != null) {
+							sDirLogFiles = objPath.ToString();			
+							fOk = true;
+						}
 					}
 				}
 			}
@@ -85,7 +87,7 @@ namespace libHealth
 
 			string sDirLogFiles = null;
 			bool fHasPath = GetDirLogFiles(ref sDirLogFiles);
-			DirectoryInfo diLogFiles = new DirectoryInfo(sDirLogFiles);
+			DirectoryInfo diLogFiles = fHasPath ? new DirectoryInfo(sDirLogFiles) : null;
 			if (fHasPath && diLogFiles.Exists) {
 				FileInfo[] rgFilesAll = diLogFiles.GetFiles("*.Dat");
 

@@ -57,9 +57,7 @@ namespace libHealth {
                 string[] rgsLogFilesToPost = null;                
                 GetLogFilesToPost(ref rgsLogFilesToPost);
                 
-                PostLogFiles(rgsLogFilesToPost);
-            
-                fOk = true;
+                fOk = PostLogFiles(rgsLogFilesToPost);
             }
             catch (Exception exc)
             {

@@ -19,8 +19,10 @@ namespace libHealth {
         public bool PostFileURL(ref string sResp, string sReqURL, string sFile, string sSerNum, string sPartNum)
 		{
 			bool fOk = false;
+			WebClient wc = null;
+			string sPathTemp = null;
 			try {
-				WebClient wc = new WebClient();
+				wc = new WebClient();
 				wc.QueryString["sFileOrig"] = Path.GetFileName(sFile);
 				wc.QueryString["sSerNum"]   = sSerNum;
 				wc.QueryString["sPartNum"]  = sPartNum;
@@ -30,7 +32,7 @@ namespace libHealth {
                     wc.Proxy = new WebProxy(m_sProxyURL);
                 }
 			
-				string sPathTemp = Path.GetTempFileName();
+				sPathTemp = Path.GetTempFileName();
 
 				using (Stream input = File.OpenRead(sFile)) {
 					using (Stream output = File.OpenWrite(sPathTemp)) {
@@ -43,14 +45,20 @@ namespace libHealth {
 				wc.QueryString["sFmtFile"] = "gzip";
 
 				byte[] rgResp = wc.UploadFile(sReqURL, sPathTemp);
-
-				File.Delete(sPathTemp);
 			
 				sResp = Encoding.UTF8.GetString(rgResp);
 				fOk = true;
 			}
 			catch (Exception /*exc*/) {
 				sResp = "<ErrorPostFile/>";
+			}
+			finally {
+				if (sPathTemp != null) {
+					File.Delete(sPathTemp);
+				}
+				if (wc != null) {
+					wc.Dispose();
+				}
 			}
 			return (fOk);
         }

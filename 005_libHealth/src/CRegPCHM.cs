@@ -16,11 +16,12 @@ namespace libHealth {
 
 			bool fSuccess = false;
 			try {
-				RegistryKey rh = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth, true); // open for updating..			
-				rh.SetValue("sDateTimeLastLogFile", dt.ToShortDateString());
-				
-				// non-localized short format "YYYYMMDD"
-				rh.SetValue("LastUpdatedLogFileDate", dt.ToString("yyyyMMdd"));
+				using (RegistryKey rh = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth, true)) { // open for updating..			
+					rh.SetValue("sDateTimeLastLogFile", dt.ToShortDateString());
+					
+					// non-localized short format "YYYYMMDD"
+					rh.SetValue("LastUpdatedLogFileDate", dt.ToString("yyyyMMdd"));
+				}
 
 				fSuccess = true;
 			}
@@ -35,10 +36,11 @@ namespace libHealth {
 			dtLast = new DateTime(2009, 01, 01);
 
 			try {
-				RegistryKey rh = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth);
-				if (rh != null) {
-					string sDTLast = rh.GetValue("sDateTimeLastLogFile").ToString();
-					dtLast = DateTime.Parse(sDTLast);
+				using (RegistryKey rh = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth)) {
+					if (rh != null) {
+						string sDTLast = rh.GetValue("sDateTimeLastLogFile").ToString();
+						dtLast = DateTime.Parse(sDTLast);
+					}
 				}
 			}
 			catch (Exception /*exc*/) {
@@ -54,9 +56,11 @@ namespace libHealth {
 
 			bool fOk = false;
 			try {
-				RegistryKey rkHealth = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth);
-				if (rkHealth != null) {
-					sUpdateHealthDataURL = rkHealth.GetValue("sHealthUpdateURL", sUpdateHealthDataURL).ToString();
+				using (RegistryKey rkHealth = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth)) {
+					if (rkHealth != null) {
+						sUpdateHealthDataURL = rkHealth.GetValue("sHealthUpdateURL", sUpdateHealthDataURL).ToString();
+						fOk = true;
+					}
 				}
 			}
 			catch (Exception /*exc*/) {
@@ -72,11 +76,12 @@ namespace libHealth {
 		{
 			bool fHasAccepted = false;
 			try {				
-				RegistryKey rkTsu = Registry.LocalMachine.OpenSubKey(@"Software\Solvimex\TSU\Plugins\pchealthinfo\Settings");
-				if (rkTsu != null) {
-					object objHDT = rkTsu.GetValue("HealthDataTransfer", "0");
-					int nVal = int.Parse(objHDT.ToString());
-					fHasAccepted = (nVal == 2);
+				using (RegistryKey rkTsu = Registry.LocalMachine.OpenSubKey(@"Software\Solvimex\TSU\Plugins\pchealthinfo\Settings")) {
+					if (rkTsu != null) {
+						object objHDT = rkTsu.GetValue("HealthDataTransfer", "0");
+						int nVal = int.Parse(objHDT.ToString());
+						fHasAccepted = (nVal == 2);
+					}
 				}
 			}
 			catch (Exception /*exc*/) {
@@ -91,8 +96,9 @@ namespace libHealth {
 		{
 			bool fIsInstalled = false;
 			try {
-				RegistryKey rkHealth = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth);
-				fIsInstalled = (rkHealth != null);
+				using (RegistryKey rkHealth = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth)) {
+					fIsInstalled = (rkHealth != null);
+				}
 			}
 			catch (Exception /*exc*/) {
 			}
@@ -107,9 +113,10 @@ namespace libHealth {
 			bool fIsUpdateEnabled = false;
 			try {
 				if (isInstalledTPCHM()) {					
-					RegistryKey rkHealth = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth);;
-					object _o = rkHealth.GetValue("fEnabledHealthUpdate", "false");
-					fIsUpdateEnabled = bool.Parse(_o.ToString());
+					using (RegistryKey rkHealth = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth)) {
+						object _o = rkHealth.GetValue("fEnabledHealthUpdate", "false");
+						fIsUpdateEnabled = bool.Parse(_o.ToString());
+					}
 				}
 			}
 			catch (Exception /*exc*/) {
