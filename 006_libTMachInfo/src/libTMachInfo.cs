@@ -97,6 +97,7 @@ namespace libTMachInfo
             {
                 Microsoft.Win32.RegistryKey hKey = Registry.LocalMachine.OpenSubKey(m_sSubKeyTSU + @"\Updates");
                 object objPort = hKey.GetValue("nPortBind");
+                hKey.Close();
                 if (objPort != null)
                 {
                     string sPort = objPort.ToString();
@@ -132,6 +133,7 @@ namespace libTMachInfo
         ReturnCode IssueRequestEx(ref string[] rgsResult, string sReqXML)
         {
             ReturnCode CC = ReturnCode.RC_FAILURE;
+            Socket soConn = null;
 
             try
             {
@@ -139,7 +141,7 @@ namespace libTMachInfo
                 Byte[] rgbXmlReq = (new UTF8Encoding(true)).GetBytes(sReqXML);
 
                 // Establish a connectionless, one-way UDP channel to the local Service
-                Socket soConn = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                soConn = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 
                 // This a call to the local service
                 // Time-out after a reasonable amount of time to let the service do the job
@@ -154,11 +156,10 @@ namespace libTMachInfo
 
                 // The return XML is on the wire; block until we get it
                 byte[] rgbXmlResp = new byte[49152];
-                soConn.Receive(rgbXmlResp);
-                soConn.Close();
+                int nXmlResp = soConn.Receive(rgbXmlResp);
 
                 // Convert the Return XML response from the byte code sequence
-                string sXmlResp = (new UTF8Encoding(true)).GetString(rgbXmlResp);
+                string sXmlResp = (new UTF8Encoding(true)).GetString(rgbXmlResp, 0, nXmlResp);
 
                 // Deserialize the response XML. Specifically, fills the array of strings
                 // with the correct return value(s).
@@ -178,6 +179,13 @@ namespace libTMachInfo
                 // Service is unavailable or didn't respond.
                 // Notify the caller via a special code.
                 CC = ReturnCode.RC_SERVICE_UNAVAILABLE;     
+            }
+            finally
+            {
+                if (soConn != null)
+                {
+                    soConn.Close();
+                }
             }
 
             return CC;
@@ -687,6 +695,7 @@ namespace libTMachInfo
                     RegistryKey hKey = Registry.LocalMachine.OpenSubKey(sRegKeyMod);
                     ArrayList aList = new ArrayList();
                     string[] rgsKeys = hKey.GetSubKeyNames();
+                    hKey.Close();
                     foreach (string sString in rgsKeys)
                     {
                         aList.Add(sString);
@@ -844,6 +853,8 @@ namespace libTMachInfo
             }
             catch (Exception)
             {
+                // not a flag: no answer to give
+                CC = ReturnCode.RC_FAILURE;
             }
             return CC;
         }
