@@ -125,6 +125,7 @@ namespace TMachInfo
                     // Free all these Buffers.
                     Marshal.FreeHGlobal(pBufferIn);
                     Marshal.FreeHGlobal(pBufferOut);
+                    Marshal.FreeHGlobal(pOverlapped);
                 }
             }
             catch (Exception)

@@ -108,8 +108,10 @@ namespace TMachInfo
                 // Delete the value from the registry
                 try
                 {
-                    RegistryKey key = Registry.LocalMachine.OpenSubKey(subkey, true);
-                    key.DeleteValue(sName);
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subkey, true))
+                    {
+                        key.DeleteValue(sName);
+                    }
                     rc = CMachInfo.ReturnCode.RC_SUCCESS;
                 }
                 catch (Exception)
@@ -139,6 +141,7 @@ namespace TMachInfo
 
                     // Retrieve all the sub key names that are under the sRegKey
                     String[] sArray = fSubKeys ? key.GetSubKeyNames() : key.GetValueNames();
+                    key.Close();
 
                     // Add all the keys to the array list
                     foreach (String sName in sArray)

@@ -23,7 +23,10 @@ namespace TMachInfo
             String sMutexName = @"Global\TMachInfo.HealthUpdateThread";
             Mutex mutex = new Mutex(false, sMutexName, out fNewMutex);
             if (!mutex.WaitOne(500, true))
+            {
+                mutex.Close();
                 return;
+            }
 
             try
             {
@@ -39,11 +42,14 @@ namespace TMachInfo
                 HealthUpdatePost.m_nDelayPostMS = 500;
                 HealthUpdatePost.m_sUpdateURL = m_sURL;
                 HealthUpdatePost.PostLogFiles(2, 41);
-
-                mutex.ReleaseMutex();
             }
             catch (System.Exception)
             {
+            }
+            finally
+            {
+                mutex.ReleaseMutex();
+                mutex.Close();
             }
         }
 
@@ -75,9 +81,11 @@ namespace TMachInfo
             }
 
             String sKeyPath = @"SOFTWARE\Solvimex\TSU\Health";
-            RegistryKey RootKey = Registry.LocalMachine.CreateSubKey(sKeyPath);
-            RootKey.SetValue("sHealthUpdateURL", sURL);
-            RootKey.SetValue("fEnabledHealthUpdate", sfEnabled);
+            using (RegistryKey RootKey = Registry.LocalMachine.CreateSubKey(sKeyPath))
+            {
+                RootKey.SetValue("sHealthUpdateURL", sURL);
+                RootKey.SetValue("fEnabledHealthUpdate", sfEnabled);
+            }
             bool fEnabled = Boolean.Parse(sfEnabled);
 
             return true;
