@@ -878,7 +878,7 @@ namespace TSS
 
         private string CalcPluginClassName(string sPluginFile)
         {
-            int nExt = sPluginFile.IndexOf(".dll");
+            int nExt = sPluginFile.IndexOf(".dll", StringComparison.OrdinalIgnoreCase);
             int nDir = sPluginFile.LastIndexOf(@"\") + 1;
             string sPlugin = sPluginFile.Substring(nDir, nExt-nDir);
             StringBuilder s = new StringBuilder(sPlugin);
@@ -890,10 +890,9 @@ namespace TSS
 
         private void AddPlugin(string sLocation, string sControlName)
         {
-            Assembly a = Assembly.LoadFrom(sLocation);
-
             try
             {
+                Assembly a = Assembly.LoadFrom(sLocation);
                 Plugin p = (Plugin)a.CreateInstance(sControlName);
                 uint nRc = p.Init(this);
 
@@ -1166,7 +1165,7 @@ namespace TSS
             try
             {
                 string sCaption = ((WinForms.ToolStripDropDownItem)sender).ToString();
-                TSSPluginListItem listItem = m_aPluginListItems.Find(x => x.sText == sCaption);
+                TSSPluginListItem listItem = m_aPluginListItems.Find(x => x.sText.Replace("\r\n(", "(") == sCaption);
                 if (listItem != null)
                 {
                     this.ListBoxLeftMenu.SelectedIndex = (int)listItem.ID;
@@ -1610,6 +1609,13 @@ namespace TSS
 
         private void ToastDismissed(ToastNotification sender, ToastDismissedEventArgs args)
         {
+            // Toast events arrive on a worker thread: the window and the message queue belong to the UI thread
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.BeginInvoke(new Action<ToastNotification, ToastDismissedEventArgs>(ToastDismissed), sender, args);
+                return;
+            }
+
             m_bUserNotificationMsgActive = false;
             m_umsgLastUserMessage = null;
 
@@ -1621,6 +1627,12 @@ namespace TSS
 
         private void ToastFailed(ToastNotification sender, ToastFailedEventArgs args)
         {
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.BeginInvoke(new Action<ToastNotification, ToastFailedEventArgs>(ToastFailed), sender, args);
+                return;
+            }
+
             // Re-queue if toast is dropped and no message is currently being displayed.
             if ((m_umsgLastUserMessage != null) && 
                 (args.ErrorCode.HResult == WPN_E_TOAST_NOTIFICATION_DROPPED))
@@ -2671,7 +2683,7 @@ namespace TSS
             double dx = LastArea.Width - CurrArea.Width;
             double dy = LastArea.Height - CurrArea.Height;
             double threshold = 1; // pix
-            if ((dx <= threshold && dx >= -threshold) || (dy <= threshold && dy >= -threshold))
+            if ((dx <= threshold && dx >= -threshold) && (dy <= threshold && dy >= -threshold))
             {
                 isResolutionChanged = false;
             }

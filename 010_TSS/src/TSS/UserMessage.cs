@@ -316,16 +316,16 @@ namespace TSS
         /// A method for creating a hashcode for a user message.
         /// </summary>
         /// <value>
-        ///  Returns an integer calculated from getting hashcode of the plugin name, title, message, message flags, and severity level of the UserMessage
+        ///  Returns an integer calculated from getting hashcode of the owner ID, title, message, message flags, and severity level of the UserMessage
         /// </value>
         public override int GetHashCode()
         {
-            // The plugin contributes its Name hash, or 0 when there is no plugin, and the five
+            // The owner contributes its OwnerID hash, as == compares owners by number, and the five
             // hashes are simply added. Because addition does not depend on order, swapping title
             // and message text gives the same value. Title and message are dereferenced directly,
             // so both must be non-null before a message is hashed or stored in a hashed
             // collection.
-            int nVar = ((this.m_plugin != null ? this.m_plugin.Name.GetHashCode() : 0) +
+            int nVar = (this.OwnerID.GetHashCode() +
                         this.m_sTitle.GetHashCode() +
                         this.m_sMessage.GetHashCode() +
                         this.m_nMessageFlags.GetHashCode() +

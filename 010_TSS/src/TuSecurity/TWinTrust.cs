@@ -171,13 +171,13 @@ namespace TuSecurity
             WinTrustData.pPolicyCallbackData = (IntPtr)0;
             WinTrustData.pSIPClientData = (IntPtr)0;
             WinTrustData.dwUIChoice = WinTrustNative.WTD_UI_NONE;
-            WinTrustData.fdwRevocationChecks = WinTrustNative.WTD_REVOKE_NONE;
+            WinTrustData.fdwRevocationChecks = WinTrustNative.WTD_REVOKE_WHOLECHAIN;
             WinTrustData.dwUnionChoice = WinTrustNative.WTD_CHOICE_FILE;
             WinTrustData.pWinTrustInfo = (IntPtr)0;
             WinTrustData.dwStateAction = 0;
             WinTrustData.hWVTStateData = (IntPtr)0;
             WinTrustData.pwszURLReference = null;
-            WinTrustData.dwProvFlags = ProvFlags | WinTrustNative.WTD_REVOCATION_CHECK_NONE;
+            WinTrustData.dwProvFlags = ProvFlags | WinTrustNative.WTD_REVOCATION_CHECK_CHAIN;
             WinTrustData.dwUIContext = 0;
             WinTrustData.cbStruct = ((UInt32)Marshal.SizeOf(WinTrustData));
 
@@ -223,6 +223,7 @@ namespace TuSecurity
                 ref WinTrustData);
 
             // free memory that we alloc'ed.
+            Marshal.DestroyStructure(pWintrustTemp, typeof(WINTRUST_FILE_INFO));
             Marshal.FreeCoTaskMem(pWintrustTemp);
 
             // convert response into meaningful values.
