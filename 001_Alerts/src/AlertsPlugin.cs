@@ -446,6 +446,10 @@ namespace Alerts
 					}
 				}
 			}
+			catch (PluginException)
+			{
+				throw;
+			}
 			catch (Exception e)
 			{
 				string sErrMsg = string.Format("Error processing Alert XML data [{0}]",
@@ -560,8 +564,9 @@ namespace Alerts
 					m_bgwFilterAlerts.CancelAsync();
 				}
 
-				m_dictAlerts.Clear();
-				m_dictMachDepends.Clear();
+				// new maps: a worker still filtering goes on over the old ones
+				m_dictAlerts = new Dictionary<string, Alert>();
+				m_dictMachDepends = new Dictionary<string, MachDepends>();
 			}
 			catch (PluginException e)
 			{

@@ -241,7 +241,7 @@ namespace Alerts
 			return "<meta http-equiv=\"Content-Type\" content=\"text/html; charset=UTF-8\" />" +
 					"<style type=\"text/css\">" + 
 					"body {\r\n" +
-					"background-color:E1E9F5;\r\n" +
+					"background-color:#E1E9F5;\r\n" +
 					"scrollbar-base-color:#E1E9F5;\r\n" +
 					"scrollbar-track-color:#E1E9F5;\r\n" +
 					"scrollbar-face-color:#4A5477;\r\n" +

@@ -490,7 +490,7 @@ namespace SwUpdates
             }
             catch (Exception eX)
             {
-                string sMsg = eX.Message.Length > 0 ? eX.Message : null;
+                string sMsg = eX.Message;
                 DownloadComplete(listSwUpdates, sMsg, true);
             }
             tsTracer.TraceInformation("[InitiateDownload] <==");

@@ -156,6 +156,7 @@ namespace SwUpdates
                         SwUpdate swu = m_listSwUpdates[m_nNextInstallerIndex - 1];
                         m_piSwUpdates.SaveInstallerExitCode(swu.DataId.ToString(), m_pInstallerInProgress.ExitCode);
 
+                        m_pInstallerInProgress.Dispose();
                         m_pInstallerInProgress = null;
                     }
                     else
@@ -269,6 +270,11 @@ namespace SwUpdates
 
                     bInstallStarted = true;
                 }
+                else
+                {
+                    // the user declined the reboot: the installation stops here
+                    m_bCancelledByUser = true;
+                }
             }
             catch (PluginException pex)
             {
@@ -309,6 +315,12 @@ namespace SwUpdates
                 // localhandings at error/success
                 m_pipHome.Cursor = Cursors.Arrow;
                 m_pipHome.IsEnabled = true;
+
+                // an update that never ran has not succeeded
+                if (!bInstallStarted)
+                {
+                    m_piSwUpdates.SaveInstallerExitCode(swu.DataId.ToString(), (int)ReturnCode.CriticalError);
+                }
             }
 
             tsTracer.TraceInformation("[InitiateInstall] <== bInstallStarted [{0}]", bInstallStarted);

@@ -1141,6 +1141,10 @@ namespace SwUpdates
 					}
 				}
 			}
+			catch (PluginException)
+			{
+				throw;
+			}
 			catch (Exception e)
 			{
 				string sErrMsg = string.Format("Error processing Software Update XML data [{0}]",
@@ -1276,8 +1280,9 @@ namespace SwUpdates
 					m_bgwFilterSwUpdatesSecondary.CancelAsync();
 				}
 
-				m_dictSwUpdates.Clear();
-				m_dictMachDepends.Clear();
+				// new maps: a worker still filtering goes on over the old ones
+				m_dictSwUpdates = new Dictionary<string, SwUpdate>();
+				m_dictMachDepends = new Dictionary<string, MachDepends>();
 			}
 			catch (PluginException e)
 			{
