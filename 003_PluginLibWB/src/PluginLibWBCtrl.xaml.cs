@@ -279,8 +279,8 @@ namespace PluginLibWB
 				double cx = controlBottomRight.X - controlTopLeft.X;
 				double cy = controlBottomRight.Y - controlTopLeft.Y;
 
-				if (cx < 0.0) { cx = 0.0; }
-				if (cy < 0.0) { cy = 0.0; }
+				if (cx < 2.0) { cx = 2.0; }
+				if (cy < 2.0) { cy = 2.0; }
 
 				// Move and size window
 				m_wbWindow.Top = controlTopLeft.Y;

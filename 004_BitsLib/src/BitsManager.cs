@@ -69,20 +69,30 @@ namespace BitsLib
             // Create the job
             m_bcm.CreateJob(sJobName, BG_JOB_TYPE.BG_JOB_TYPE_DOWNLOAD, out m_jobID, out m_job);
 
-            // Add a description
-            m_job.SetDescription(sJobDescription);
+            try
+            {
+                // Add a description
+                m_job.SetDescription(sJobDescription);
 
-            // Add file(s) to job
-            m_job.AddFileSet((uint)arFiles.Length, arFiles);
+                // Add file(s) to job
+                m_job.AddFileSet((uint)arFiles.Length, arFiles);
 
-            // Set callbacks
-            BindCallbacks(m_job);
+                // Set callbacks
+                BindCallbacks(m_job);
 
-            // Set retry delay to 600 seconds (10 minutes)
-            m_job.SetMinimumRetryDelay(600);
+                // Set retry delay to 600 seconds (10 minutes)
+                m_job.SetMinimumRetryDelay(600);
 
-            // Set the download timeout
-            m_job.SetNoProgressTimeout(nDownloadTimeout);
+                // Set the download timeout
+                m_job.SetNoProgressTimeout(nDownloadTimeout);
+            }
+            catch (Exception)
+            {
+                // a job that can't be set up is not left queued, and a new one can be created
+                CancelJob(true);
+                ReleaseJob(false);
+                throw;
+            }
 
             string sJobGuid = m_jobID.ToString();
 

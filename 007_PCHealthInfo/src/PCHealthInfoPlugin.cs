@@ -112,7 +112,7 @@ namespace PCHealthInfo
             {
                 string sMsg = PCHealthInfo.Properties.Resources.AgreementNotAccepted;
                 tsTracer.TraceInformation("Sending user message [{0}]", sMsg);
-                m_picContainerApp.ShowUserMessage(this, PCHealthInfo.Properties.Resources.PluginCaption,
+                m_picContainerApp.ShowUserMessage(this, m_sCaption,
                     sMsg, UserMessageFlags.YesNo, SeverityLevel.Info);
             }
 
