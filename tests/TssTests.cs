@@ -29,7 +29,7 @@ namespace Tests
         [Fact]
         public void AlertsHomePageLabelsResolveFromBuiltResources()
         {
-            string sXaml = File.ReadAllText(Path.Combine(s_sRepoDir, "001_Alerts", "src", "HomePage.xaml"));
+            string sXaml = File.ReadAllText(Path.Combine(s_sRepoDir, "Alerts", "src", "HomePage.xaml"));
             Assembly asmAlerts = Assembly.LoadFrom(Path.Combine(s_sTssDir, "Plugins", "Alerts.dll"));
             ResourceManager rm = new ResourceManager("Alerts.Properties.Resources", asmAlerts);
             foreach (string sName in new[] { "m_lblHome", "m_lblSettings", "m_lblAlertList", "m_btnDelete" })
