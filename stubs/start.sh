@@ -14,5 +14,5 @@ export MONO_IOMAP=all
 csharp -e 'Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Solvimex\TSU\Updates", "sUpdatesURL", "http://127.0.0.1:8093/feed");'
 mono stubs/UpdateServer/bin/Debug/net48/UpdateServer.exe "$PWD/stubs/feed.xml" /tmp/tss-health-logs > /tmp/updateserver.log 2>&1 &
 echo $! > /tmp/updateserver.pid
-mono-service -l:/tmp/tmachinfo.lock -d:"$PWD/010_TSS/bin/Debug/net48" TMachInfo.exe
+mono-service -l:/tmp/tmachinfo.lock -d:"$PWD/TSS/bin/Debug/net48" TMachInfo.exe
 echo "TMachInfo service started (lock /tmp/tmachinfo.lock); update server stand-in log /tmp/updateserver.log"

@@ -14,7 +14,7 @@ namespace Tests
     {
         private static readonly Assembly s_asmTss = Assembly.Load("TSS");
         private static readonly string s_sRepoDir = Path.GetDirectoryName(ServiceFixture.StubsDir);
-        private static readonly string s_sTssDir = Path.Combine(s_sRepoDir, "010_TSS", "bin", "Debug", "net48");
+        private static readonly string s_sTssDir = Path.Combine(s_sRepoDir, "TSS", "bin", "Debug", "net48");
 
         [Fact]
         public void ServiceIsBuiltBesideTss()
