@@ -193,7 +193,7 @@ namespace PluginLibWB
 			{
 				if (!this.IsVisible && ((bool)e.NewValue))
 				{
-					// e.NewValue == true incidicates that windows is being shown, so hide it
+					// e.NewValue == true indicates that the window is being shown, so hide it
 					this.Dispatcher.BeginInvoke(new System.Action(this.DoHideBrowserWindow), new object[] { });
 				}
 			}
@@ -232,10 +232,10 @@ namespace PluginLibWB
 				PresentationSource source = PresentationSource.FromVisual(this);
 				if (null == source) { return; }
 
-				System.Windows.Media.Matrix inverMatrix = source.CompositionTarget.TransformFromDevice;
+				System.Windows.Media.Matrix inverseMatrix = source.CompositionTarget.TransformFromDevice;
 
 				// Figure out where this control would be
-				Point controlTopLeft = inverMatrix.Transform(
+				Point controlTopLeft = inverseMatrix.Transform(
 					PointToScreen(new Point(0, 0)));
 
 				Point controlBottomRight = source.CompositionTarget.TransformFromDevice.Transform(
@@ -293,7 +293,7 @@ namespace PluginLibWB
 			}
 			catch (Exception)
 			{
-				// Purposedly ignore exceptions, if we cannot move window, do nothing
+				// Purposely ignore exceptions, if we cannot move window, do nothing
 			}
 		}
 	}
