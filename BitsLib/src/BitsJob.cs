@@ -186,12 +186,12 @@ namespace BitsLib
 
             BG_JOB_PROGRESS prog;
             m_job.GetProgress(out prog);
-            if (prog.BytesTotal != (UInt64)BitsManager.BG_SIZE_UNKNOWN)
+            if (prog.BytesTotal != BitsManager.BG_SIZE_UNKNOWN)
             {
                 // Guard against divide by zero
                 if (prog.BytesTotal > 0)
                 {
-                    nPercentComplete = (int)((prog.BytesTransferred * (UInt64)100) / prog.BytesTotal);
+                    nPercentComplete = (int)((prog.BytesTransferred * 100) / prog.BytesTotal);
                 }
             }
 
