@@ -4,7 +4,7 @@ using System.Threading;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Handler for events fired asynchrously by BITS.
+/// Handler for events fired asynchronously by BITS.
 /// </summary>
 namespace BitsLib
 {

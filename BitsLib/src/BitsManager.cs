@@ -177,7 +177,7 @@ namespace BitsLib
         }
 
         ///<summary>
-        ///    OPTIONAL: Release BACKGROUNDFILE TRANSFER objects.
+        ///    OPTIONAL: Release BACKGROUND FILE TRANSFER objects.
         ///    JobManager does not require this be called but releasing objects is good programming practice.
         ///</summary>
         public void Release(bool bDisableCallbacks)

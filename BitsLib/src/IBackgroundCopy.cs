@@ -6,7 +6,7 @@ namespace BitsLib
     #region Unmanaged structures, enumerations and interface definitions
 
     // NOTE:
-    // This section defines basics structures, enumerations, and interface definitions
+    // This section defines basic structures, enumerations, and interface definitions
     // required for the managed interface to the native COM (unmanaged) code.
     #region Enumerations for BITS flags
     [Flags]
@@ -48,7 +48,7 @@ namespace BitsLib
         BG_JOB_STATE_TRANSFERRING,   // Job is in the process of transferring the file ranges to the client
         BG_JOB_STATE_SUSPENDED,      // Job is suspended.
         BG_JOB_STATE_ERROR,          // One or more files have a permanent error.
-        BG_JOB_STATE_TRANSIENT_ERROR,// One or more files have a transient error and the time-out has not deen exceeded.
+        BG_JOB_STATE_TRANSIENT_ERROR,// One or more files have a transient error and the time-out has not been exceeded.
         BG_JOB_STATE_TRANSFERRED,    // All the files have been successfully transferred and acknowledged. The job is waiting for a call to Complete.
         BG_JOB_STATE_ACKNOWLEDGED,   // The job has successfully completed. 
         BG_JOB_STATE_CANCELLED,      // The job has been cancelled by the caller. 
@@ -63,7 +63,7 @@ namespace BitsLib
         BG_ERROR_CONTEXT_QUEUE_MANAGER_NOTIFICATION, // The error occurred in the client implementation of the callback method.
         BG_ERROR_CONTEXT_LOCAL_FILE,             // The error occurred when manipulating a local file.
         BG_ERROR_CONTEXT_REMOTE_FILE,            // The error occurred when accessing a remote file.
-        BG_ERROR_CONTEXT_GENERAL_TRANSPORT       // A general transport error occured. The context stored in StatusCode may provide more information. Refer to the protocol HRESULT error codes for possible values.
+        BG_ERROR_CONTEXT_GENERAL_TRANSPORT       // A general transport error occurred. The context stored in StatusCode may provide more information. Refer to the protocol HRESULT error codes for possible values.
     }
 
     internal enum BG_AUTH_TARGET
