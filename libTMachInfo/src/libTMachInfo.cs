@@ -204,8 +204,7 @@ namespace libTMachInfo
             xmlSer.SerializeCmdXML(ref sCmdXML, "Enable.Run", new string[] { fEnable.ToString() });
 
             string[] rgsResult = null;
-            ReturnCode CC = IssueRequestEx(ref rgsResult, sCmdXML);
-            return CC;
+            return IssueRequestEx(ref rgsResult, sCmdXML);
         }
 
 
@@ -450,8 +449,7 @@ namespace libTMachInfo
         /// <returns></returns>
         public ReturnCode GetManufacturer(out string sManufacturer)
         {
-            ReturnCode CC = GetValue(out sManufacturer, eGetValue.GetManufacturer);
-            return CC;
+            return GetValue(out sManufacturer, eGetValue.GetManufacturer);
         }
 
 
@@ -531,8 +529,7 @@ namespace libTMachInfo
         /// <returns></returns>
         public ReturnCode ReadRegistry(out string sValue, string sRegKey, string sName)
         {
-            ReturnCode CC = ReadRegistry(out sValue, sRegKey, sName, "");
-            return CC;
+            return ReadRegistry(out sValue, sRegKey, sName, "");
         }
 
 
@@ -587,8 +584,7 @@ namespace libTMachInfo
             xmlSer.SerializeCmdXML(ref sCmdXML, "Reg.WriteDword", new string[] { sRegKey, sName, nValue.ToString() });
 
             string[] rgsResult = null;
-            ReturnCode CC = IssueRequestEx(ref rgsResult, sCmdXML);
-            return CC;
+            return IssueRequestEx(ref rgsResult, sCmdXML);
         }
 
 
@@ -608,8 +604,7 @@ namespace libTMachInfo
             xmlSer.SerializeCmdXML(ref sCmdXML, "Reg.Write", new string[] { sRegKey, sName, nValue.ToString() });
 
             string[] rgsResult = null;
-            ReturnCode CC = IssueRequestEx(ref rgsResult, sCmdXML);
-            return CC;
+            return IssueRequestEx(ref rgsResult, sCmdXML);
         }
 
 
@@ -631,8 +626,7 @@ namespace libTMachInfo
             xmlSer.SerializeCmdXML(ref sCmdXML, "Reg.Write", new string[] { sRegKey, sName, sValue });
 
             string[] rgsResult = null;
-            ReturnCode CC = IssueRequestEx(ref rgsResult, sCmdXML);
-            return CC;
+            return IssueRequestEx(ref rgsResult, sCmdXML);
         }
 
 
@@ -649,8 +643,7 @@ namespace libTMachInfo
             xmlSer.SerializeCmdXML(ref sCmdXML, "Reg.Delete", new string[] { sRegKey, sName });
 
             string[] rgsResult = null;
-            ReturnCode CC = IssueRequestEx(ref rgsResult, sCmdXML);
-            return CC;
+            return IssueRequestEx(ref rgsResult, sCmdXML);
         }
 
 
@@ -696,9 +689,9 @@ namespace libTMachInfo
                     ArrayList aList = new ArrayList();
                     string[] rgsKeys = hKey.GetSubKeyNames();
                     hKey.Close();
-                    foreach (string sString in rgsKeys)
+                    foreach (string sSubKey in rgsKeys)
                     {
-                        aList.Add(sString);
+                        aList.Add(sSubKey);
                     }
                     rgsKey = (string[])aList.ToArray(typeof(string));
                     CC = ReturnCode.RC_SUCCESS;
@@ -721,10 +714,10 @@ namespace libTMachInfo
         /// Get the version number of a file
         /// Works like the VerQueryValue API under the Win32 API.
         /// Returns: Format xx.xx.xx.xxx
-        ///  ReturnCode.Sucess
-        ///  ReturnCode.ResourceNotFound there is no file version 
-        ///  ReturnCode.AccessDenied ACLs do not permit
-        ///  ReturnCode.Failure Win32 api failed, for other reason.
+        ///  ReturnCode.RC_SUCCESS
+        ///  ReturnCode.RC_RESOURCE_NOT_FOUND there is no file version 
+        ///  ReturnCode.RC_ACCESS_DENIED ACLs do not permit
+        ///  ReturnCode.RC_FAILURE Win32 api failed, for other reason.
         /// </summary>
         /// <param name="sFileSpec"></param>
         /// <returns></returns>
@@ -795,8 +788,7 @@ namespace libTMachInfo
             xmlSer.SerializeCmdXML(ref sCmdXML, "File.Delete", new string[] { sFileSpec });
 
             string[] rgsResult = null;
-            ReturnCode CC = IssueRequestEx(ref rgsResult, sCmdXML);
-            return CC;
+            return IssueRequestEx(ref rgsResult, sCmdXML);
         }
 
 
@@ -812,8 +804,7 @@ namespace libTMachInfo
             xmlSer.SerializeCmdXML(ref sCmdXML, "Set.CultureInfo", new string[] { sCultureInfo });
 
             string[] rgsResult = null;
-            ReturnCode CC = IssueRequestEx(ref rgsResult, sCmdXML);
-            return CC;
+            return IssueRequestEx(ref rgsResult, sCmdXML);
         }
 
 
@@ -829,8 +820,7 @@ namespace libTMachInfo
             xmlSer.SerializeCmdXML(ref sCmdXML, "Set.ProxyURI", new string[] { sProxyURI });
 
             string[] rgsResult = null;
-            ReturnCode CC = IssueRequestEx(ref rgsResult, sCmdXML);
-            return CC;
+            return IssueRequestEx(ref rgsResult, sCmdXML);
         }
       
 
@@ -861,7 +851,7 @@ namespace libTMachInfo
     }
 
     /// <summary>
-    /// XML Serializer class for CCmdexec
+    /// XML Serializer class for CCmdExec
     /// </summary>
     public class CCmdExec
     {
@@ -1049,7 +1039,7 @@ namespace libTMachInfo
             // Create the new structure to hold the deserialized XML
             CCmdResp cmdResp = new CCmdResp();
 
-            // Create an XML serializer using the CCmdExec structure type
+            // Create an XML serializer using the CCmdResp structure type
             XmlSerializer xmlSer = new XmlSerializer(cmdResp.GetType());
 
             // Deserialize the XML source into the target structure
