@@ -34,15 +34,13 @@ namespace libHealth {
 			byte[] bufDeflated = null;
 			CompressBytes(ref bufDeflated, rgbBuf);
 
-			string compText = Convert.ToBase64String(bufDeflated);
-			return compText;
+			return Convert.ToBase64String(bufDeflated);
 		}
 
 		public string Compress(string sText)
 		{
 			byte[] encBytes = System.Text.Encoding.UTF8.GetBytes(sText);
-			string compText = Compress(encBytes);
-			return compText;
+			return Compress(encBytes);
 		}
 		
 		public string Decompress(string compressedText)
@@ -79,15 +77,15 @@ namespace libHealth {
 		{
 			FileStream sourceFile = File.OpenRead(filePathGZip);
 			FileStream destFile = null;
-			GZipStream fileCompressor = null; 
+			GZipStream fileDecompressor = null; 
 			byte[] tempBuffer = new byte[sourceFile.Length];
 
 			try
 			{
 				destFile = File.Create(sPathDec);
-				fileCompressor = new GZipStream(sourceFile, CompressionMode.Decompress, false);
+				fileDecompressor = new GZipStream(sourceFile, CompressionMode.Decompress, false);
 				int byteRead;
-				while ((byteRead = fileCompressor.Read(tempBuffer, 0, tempBuffer.Length)) > 0)
+				while ((byteRead = fileDecompressor.Read(tempBuffer, 0, tempBuffer.Length)) > 0)
 				{
 					destFile.Write(tempBuffer, 0, byteRead);
 				}
@@ -107,8 +105,8 @@ namespace libHealth {
 				if (destFile != null) {
 					destFile.Close();
 				}
-				if (fileCompressor != null) {
-					fileCompressor.Close();
+				if (fileDecompressor != null) {
+					fileDecompressor.Close();
 				}
 			}
 		}

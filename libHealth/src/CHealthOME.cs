@@ -21,8 +21,8 @@ namespace libHealth
 			try {
 				using (RegistryKey rkTphmOME = Registry.LocalMachine.OpenSubKey(m_sSubKeyTPHM)) {
 					if (rkTphmOME != null) {
-						object _o = rkTphmOME.GetValue("Active", "0");
-						int nVal = int.Parse(_o.ToString());
+						object objActive = rkTphmOME.GetValue("Active", "0");
+						int nVal = int.Parse(objActive.ToString());
 						fIsTphmActive = (nVal == 2);
 					}
 				}
@@ -40,9 +40,7 @@ namespace libHealth
 		{
 			string sDirLogFiles = null;
 
-			bool fPresent = GetDirLogFiles(ref sDirLogFiles);
-
-			return (fPresent);
+			return GetDirLogFiles(ref sDirLogFiles);
 		}
 
 		/// <summary>
@@ -50,8 +48,7 @@ namespace libHealth
 		/// </summary>
 		public string getDirProgramFiles()
 		{
-			string sDirInstall = Environment.GetEnvironmentVariable("ProgramFiles");
-			return sDirInstall;
+			return Environment.GetEnvironmentVariable("ProgramFiles");
 		}
 
 		/// <summary>
@@ -103,8 +100,7 @@ namespace libHealth
 			}
 			alLogFilesInRange.Sort();
 
-			string[] rgLogFilesInRange = (string[])alLogFilesInRange.ToArray(typeof(string));
-			return rgLogFilesInRange;
+			return (string[])alLogFilesInRange.ToArray(typeof(string));
 		}
 
 	}

@@ -102,8 +102,8 @@ namespace libHealth {
 		{
 			CHealthOME cOME = new CHealthOME();
 			if (sPathLogLast != null) {
-				CLogFilePCHM _log = new CLogFilePCHM();
-				DateTime dtFileLast = _log.getFileDateTime(sPathLogLast);
+				CLogFilePCHM logFile = new CLogFilePCHM();
+				DateTime dtFileLast = logFile.getFileDateTime(sPathLogLast);
 				Console.WriteLine(@"<logFile sPathLogLast='{0}'/>", sPathLogLast);
 				Console.WriteLine("\t" + @"<param dtFileLog='{0}'/>", dtFileLast.ToLongDateString());
 				Console.WriteLine("\t" + @"<param dtFileLog.Year='{0}'/>", dtFileLast.Year);
@@ -119,23 +119,21 @@ namespace libHealth {
 
 
 		/// <summary>
-		/// Data is relative to time, so build a dynamic list of files recently updaed.
+		/// Data is relative to time, so build a dynamic list of files recently updated.
 		/// </summary>
 		public bool GetLogFilesToPost(ref string[] rgsFilesToPost)
 		{
 			CHealthOME cOME = new CHealthOME();
-			DateTime dt = DateTime.Now;
-			cOME.GetDateTimeLastFileTransferred(ref dt);
+			DateTime dtLastXfer = DateTime.Now;
+			cOME.GetDateTimeLastFileTransferred(ref dtLastXfer);
 
 			DateTime dtMinimum = DateTime.Now - new TimeSpan(m_nDaysPreviousMax, 0, 0, 0, 0);
-			if (dtMinimum < dt) {
-				dtMinimum = dt;
+			if (dtMinimum < dtLastXfer) {
+				dtMinimum = dtLastXfer;
 			}
 
 			DateTime dtMaximum = DateTime.Now - new TimeSpan(m_nDaysPreviousMin, 0, 0, 0, 0);
-			string[] rgsPathLogFiles = cOME.getListOfLogFiles(m_sSerNum, dtMinimum, dtMaximum);
-
-			rgsFilesToPost = rgsPathLogFiles;
+			rgsFilesToPost = cOME.getListOfLogFiles(m_sSerNum, dtMinimum, dtMaximum);
 			if (rgsFilesToPost.Length <= 0) {
 				return false;
 			}

@@ -11,16 +11,16 @@ namespace libHealth {
 		public DateTime getFileDateTime(string sPathLogFile)
         {
 			FileInfo fiLogFile = new FileInfo(sPathLogFile);
-			int nZipSize = 12;
+			int nDateTailLen = 12;
 			string sName = fiLogFile.Name;
-			string sNameZStrip = sName.Length >= nZipSize ? sName.Substring(sName.Length - nZipSize) : sName;
+			string sNameDateTail = sName.Length >= nDateTailLen ? sName.Substring(sName.Length - nDateTailLen) : sName;
 			
 			DateTime dt = default(DateTime);
 			try {
-				if (sNameZStrip.Length == nZipSize) {
-					string sYear  = sNameZStrip.Substring(0, 4);
-					string sMonth = sNameZStrip.Substring(4, 2);
-					string sDay   = sNameZStrip.Substring(6, 2);
+				if (sNameDateTail.Length == nDateTailLen) {
+					string sYear  = sNameDateTail.Substring(0, 4);
+					string sMonth = sNameDateTail.Substring(4, 2);
+					string sDay   = sNameDateTail.Substring(6, 2);
 					int nYear  = int.Parse(sYear);
 					int nMonth = int.Parse(sMonth);
 					int nDay   = int.Parse(sDay);

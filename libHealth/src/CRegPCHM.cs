@@ -90,7 +90,7 @@ namespace libHealth {
 		}
 
 		/// <summary>
-		/// Helper method to check if installed Is application is installed.
+		/// Helper method to check if the application is installed.
 		/// </summary>
 		public bool isInstalledTPCHM()
 		{
@@ -114,8 +114,8 @@ namespace libHealth {
 			try {
 				if (isInstalledTPCHM()) {					
 					using (RegistryKey rkHealth = Registry.LocalMachine.OpenSubKey(m_sSubKeyHealth)) {
-						object _o = rkHealth.GetValue("fEnabledHealthUpdate", "false");
-						fIsUpdateEnabled = bool.Parse(_o.ToString());
+						object objEnabled = rkHealth.GetValue("fEnabledHealthUpdate", "false");
+						fIsUpdateEnabled = bool.Parse(objEnabled.ToString());
 					}
 				}
 			}
