@@ -25,7 +25,7 @@ namespace Alerts
 
 		private AlertsPlugin m_piAlerts;				//	reference to the plugin that instantiated this class
 
-		// 	our last content visiblity state - we want to preserve current state when not visible
+		// 	our last content visibility state - we want to preserve current state when not visible
 		private Visibility m_wbLastVisibilityState;
 
 		public HomePage()
@@ -60,7 +60,7 @@ namespace Alerts
 
 			ResetUI();
 
-			this.IsVisibleChanged += (param0, param1) =>
+			this.IsVisibleChanged += (sender, e) =>
 			{
 				// This needs to be done outside this event handler or else the
 				// focus does not visually transition from the Delete button to the selected ListBoxItem.
