@@ -341,7 +341,7 @@ namespace PCHealthInfo
         private const string S_TAB_IMAGE_ENABLED = "TabDataTxEnabled.png";
         private const string S_TAB_IMAGE_DISABLED = "TabDataTxDisabled.png";
          
-        // A background worker to manage long running asychronous operations.
+        // A background worker to manage long running asynchronous operations.
         BackgroundWorker m_bgwPrimaryWorker = null;
         #endregion
 
