@@ -26,7 +26,7 @@ namespace BasicInfo {
   public class BasicInfoPlugin : Plugin {
     private static TraceSource tsTracer = new TraceSource( "BasicInfo.BasicInfoPlugin" );
 
-    // Contants
+    // Constants
     private const uint N_UI_PAGES = 1;
 
     // Events
@@ -67,7 +67,7 @@ namespace BasicInfo {
 
       m_nDisplayOrder = 900;
 
-      // Requried fields.
+      // Required fields.
       m_sCaption  = global::BasicInfo.Properties.Resources.PluginCaption;
       m_sName     = "basicinfo";
       m_bmTabImage = null;
@@ -197,7 +197,7 @@ namespace BasicInfo {
 
     // Container will call this method to determine if an active tab is needed after plugin initialized.
     // Return 1 for active
-    // Return 0 for can't active, overview will be louded instead
+    // Return 0 for can't active, overview will be loaded instead
     public override uint GetActiveItemCount() {
       tsTracer.TraceInformation("[GetActiveItemCount] ==>");
 
