@@ -770,7 +770,7 @@ namespace SwUpdates
 
             if (!bCancelled)
             {
-                if (m_piSwUpdates.ManualInstallRequred)
+                if (m_piSwUpdates.ManualInstallRequired)
                 {
                     m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, Properties.Resources.InstallUpdatesIndividually,
                         SeverityLevel.Info);

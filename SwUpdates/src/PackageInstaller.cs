@@ -23,7 +23,7 @@ namespace SwUpdates
         private List<SwUpdate> m_listSwUpdates;
         private int m_nNextInstallerIndex;
         private bool m_bCancelledByUser;
-        private DispatcherTimer m_timerInstallerMontior = new DispatcherTimer();
+        private DispatcherTimer m_timerInstallerMonitor = new DispatcherTimer();
         private Process m_pInstallerInProgress;
         private bool m_bMultiUpdate;
 
@@ -35,8 +35,8 @@ namespace SwUpdates
             m_pipHome = pipHome;
             m_piSwUpdates = piSwUpdates;
 
-            m_timerInstallerMontior.Interval = new TimeSpan(0, 0, 1); // 1 second
-            m_timerInstallerMontior.Tick += new EventHandler(InstallerTimer_Tick);
+            m_timerInstallerMonitor.Interval = new TimeSpan(0, 0, 1); // 1 second
+            m_timerInstallerMonitor.Tick += new EventHandler(InstallerTimer_Tick);
 
             tsTracer.TraceInformation("[PackageInstaller] <==");
         }
@@ -69,7 +69,7 @@ namespace SwUpdates
                 m_bMultiUpdate = true;
             }
 
-            m_piSwUpdates.ManualInstallRequred = (m_listSwUpdates.Count == nUpdatesFound) ? false : true;
+            m_piSwUpdates.ManualInstallRequired = (m_listSwUpdates.Count == nUpdatesFound) ? false : true;
             m_piSwUpdates.UpdateIndex = m_nNextInstallerIndex = 0;
             m_bCancelledByUser = false;
 
@@ -85,7 +85,7 @@ namespace SwUpdates
 
             m_piSwUpdates.UpdatesToInstall = sbDataIDs.ToString().TrimEnd();
 
-            m_timerInstallerMontior.Start();
+            m_timerInstallerMonitor.Start();
 
             m_pipHome.IsEnabled = false;
 
@@ -99,7 +99,7 @@ namespace SwUpdates
         {
             tsTracer.TraceInformation("[ContinueInstall] ==> nUpdateIndex [{0}]", nUpdateIndex);
 
-            if (m_timerInstallerMontior.IsEnabled)
+            if (m_timerInstallerMonitor.IsEnabled)
             {
                 throw new PluginException(ReturnCode.Busy, Properties.Resources.InstallFailure);
             }
@@ -110,7 +110,7 @@ namespace SwUpdates
 
             tsTracer.TraceInformation("m_bMultiUpdate [{0}]", m_bMultiUpdate);
 
-            m_timerInstallerMontior.Start();
+            m_timerInstallerMonitor.Start();
             m_pipHome.IsEnabled = false;
 
             tsTracer.TraceInformation("[ContinueInstall] <==");
@@ -172,7 +172,7 @@ namespace SwUpdates
                     // user cancelled installer at reboot prompt
                     if (m_bCancelledByUser)
                     {
-                        m_timerInstallerMontior.Stop();
+                        m_timerInstallerMonitor.Stop();
                     }
                     // haven't started install, or an installation has ended, so time to figure what to do next
                     // start next install if there are more updates
@@ -180,7 +180,7 @@ namespace SwUpdates
                     {
                         // otherwise, we are done
                         tsTracer.TraceInformation("Stopping Installer Monitor timer...");
-                        m_timerInstallerMontior.Stop();
+                        m_timerInstallerMonitor.Stop();
                     }
                 }
             }
@@ -192,11 +192,11 @@ namespace SwUpdates
             if (!bInstallInProgress)
             {
                 // ui.  RE-ENABLED ONLY IF EVERYTHING IS DONE
-                m_pipHome.UpdateUIForInstall(m_timerInstallerMontior.IsEnabled ? false : true, false);
+                m_pipHome.UpdateUIForInstall(m_timerInstallerMonitor.IsEnabled ? false : true, false);
             }
 
             // last time status - 
-            if (!m_timerInstallerMontior.IsEnabled)
+            if (!m_timerInstallerMonitor.IsEnabled)
             {
                 m_pipHome.InstallComplete(m_bCancelledByUser);
             }

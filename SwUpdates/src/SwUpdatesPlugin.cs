@@ -148,7 +148,7 @@ namespace SwUpdates
 			}
 		}
 
-		public bool ManualInstallRequred
+		public bool ManualInstallRequired
 		{
 			get
 			{
