@@ -165,7 +165,7 @@ namespace SwUpdates
             btnAll.AddLast(m_btnInstall);
             btnAll.AddLast(m_btnInstallAll);
             Button btn2Display;
-            bool bInstallInProgress = false;
+            bool bCanInstall = false;
             bool bMoreThanOne = m_lbSwUpdates.Items.Count > 1;
 
             if (m_pdDownloader != null ||
@@ -187,7 +187,7 @@ namespace SwUpdates
 
                 btn2Display.IsEnabled = true;
 
-                bInstallInProgress = true;
+                bCanInstall = true;
             }
             else
             {
@@ -205,7 +205,7 @@ namespace SwUpdates
                     btn.Visibility = Visibility.Collapsed;
             }
 
-            m_cbInstallAll.IsEnabled = bInstallInProgress && bMoreThanOne;
+            m_cbInstallAll.IsEnabled = bCanInstall && bMoreThanOne;
 
             tsTracer.TraceInformation("[ConfigureInstallButtons] <==");
         }
@@ -386,12 +386,12 @@ namespace SwUpdates
 
             if (nActiveSwUpdateCount == 1)
             {
-                Object x = m_lbSwUpdates.Items[0];
-                if (x is String)
+                Object oItem = m_lbSwUpdates.Items[0];
+                if (oItem is String)
                 {
                     nActiveSwUpdateCount = 0;
                 }
-                else if (x is SwUpdate && ((SwUpdate)x).DataId == null)
+                else if (oItem is SwUpdate && ((SwUpdate)oItem).DataId == null)
                 {
                     nActiveSwUpdateCount = 0;
                 }
@@ -502,8 +502,8 @@ namespace SwUpdates
 
             foreach (SwUpdate swu in listSwUpdates)
             {
-                var sBuff = SwUpdatesPlugin.GetPackageFilePath(swu);
-                string sPackageDownloadedTo = sBuff[2];
+                var asFilePathInfo = SwUpdatesPlugin.GetPackageFilePath(swu);
+                string sPackageDownloadedTo = asFilePathInfo[2];
                 swu.Downloaded = File.Exists(sPackageDownloadedTo);
             }
 

@@ -23,7 +23,7 @@ namespace SwUpdates
             return SwUpdatesPlugin.DoesPackageFileExist(pkg);
         }
 
-        public object[] ConvertBack(object o, Type[] aType, object o1, CultureInfo oCulture)
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
         {
             return null;
         }

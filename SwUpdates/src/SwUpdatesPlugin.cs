@@ -855,8 +855,8 @@ namespace SwUpdates
 				PurgeObsoletePackages();
 
 				// Rejoin an interrupted download; failing that, an interrupted install.
-				bool bMightIgnoreTimeout = CheckDownloadInProgress();
-				if ( !bMightIgnoreTimeout )
+				bool bDownloadInProgress = CheckDownloadInProgress();
+				if ( !bDownloadInProgress )
 				{
 					CheckInstallInProgress();
 				}
