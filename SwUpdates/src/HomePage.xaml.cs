@@ -513,7 +513,7 @@ namespace SwUpdates
                 m_pbDownload.Value = 0;
                 if (sErrorMsg.Length > 0)
                 {
-                    sErrorMsg = Util.Truncate(sErrorMsg, 100);  // Don't want a long system message to overflow the message box...
+                    sErrorMsg = Util.Truncate(sErrorMsg, SwUpdatesPlugin.N_MAX_ERROR_LENGTH);  // Don't want a long system message to overflow the message box...
                     sMsgBoxMsg = String.Format(Properties.Resources.DownloadFailedMsg, sErrorMsg);
 
                     m_piSwUpdates.DisplayMessage(Properties.Resources.PluginCaption, sMsgBoxMsg,
@@ -828,7 +828,7 @@ namespace SwUpdates
         private void SwUpdatesChangedHandler(object oSender, SwUpdatesChangedEventArgs args)
         {
             tsTracer.TraceInformation("[SwUpdatesChangedHandler] ==>");
-            if (oSender != (Object)this)
+            if (oSender != this)
             {
                 switch (args.Change)
                 {

@@ -383,7 +383,7 @@ namespace SwUpdates
 
 			libTMachInfo.CMachInfo.ReturnCode nSC = machInfo.ReadRegistry( out nEnabled, S_HKLM_SYSTEM, S_ENABLED );
 
-			if ( nSC != 0 )
+			if ( nSC != libTMachInfo.CMachInfo.ReturnCode.RC_SUCCESS )
 			{
 				tsTracer.TraceEvent(TraceEventType.Warning, 0, "Couldn't read EnableLUA registry entry, nSC [{0}]", nSC);
 			}
@@ -501,7 +501,7 @@ namespace SwUpdates
 			catch (Exception e)
 			{
 				tsTracer.TraceEvent(TraceEventType.Critical, 0, "{0}", e);
-				nRC = 2;
+				nRC = (uint)ReturnCode.CriticalError;
 			}
 
 			tsTracer.TraceInformation("[Init] <== nRC [{0}]", nRC);
@@ -931,7 +931,7 @@ namespace SwUpdates
 			libTMachInfo.CMachInfo.ReturnCode nSC = machInfo.EnumRegSubKeys(out asAllSubKeys, RegPath + @"\" + S_DATA_ITEMS);
 
 			ReturnCode nRC = ServiceCodeConvert(nSC, /* not found key -> nRC zero */ ReturnCode.PropertyKeyNotFound);
-			if (nSC == 0)
+			if (nSC == libTMachInfo.CMachInfo.ReturnCode.RC_SUCCESS)
 			{
 				foreach (string sUpdateID in asAllSubKeys)
 				{
@@ -940,19 +940,19 @@ namespace SwUpdates
 					int nFlag;
 
 					nRC = ReadProperty(S_DATA_ITEMS + @"\" + sUpdateID, S_DOWNLOADED, out nFlag);
-					persistData.Downloaded = nRC == 0 && nFlag != 0 ? true : false;
+					persistData.Downloaded = nRC == ReturnCode.Success && nFlag != 0 ? true : false;
 
 					nRC = ReadProperty(S_DATA_ITEMS + @"\" + sUpdateID, S_IGNORE, out nFlag);
-					persistData.Ignore = nRC == 0 && nFlag != 0 ? true : false;
+					persistData.Ignore = nRC == ReturnCode.Success && nFlag != 0 ? true : false;
 
 					nRC = ReadProperty(S_DATA_ITEMS + @"\" + sUpdateID, S_INSTALLED, out nFlag);
-					persistData.Installed = nRC == 0 && nFlag != 0 ? true : false;
+					persistData.Installed = nRC == ReturnCode.Success && nFlag != 0 ? true : false;
 
 					nRC = ReadProperty(S_DATA_ITEMS + @"\" + sUpdateID, S_PRESENTED, out nFlag);
-					persistData.Presented = nRC == 0 && nFlag != 0 ? true : false;
+					persistData.Presented = nRC == ReturnCode.Success && nFlag != 0 ? true : false;
 
 					nRC = ReadProperty(S_DATA_ITEMS + @"\" + sUpdateID, S_VIEWED, out nFlag);
-					persistData.Viewed = nRC == 0 && nFlag != 0 ? true : false;
+					persistData.Viewed = nRC == ReturnCode.Success && nFlag != 0 ? true : false;
 
 					tsTracer.TraceEvent(TraceEventType.Verbose,
 										0,
@@ -1086,7 +1086,7 @@ namespace SwUpdates
 			catch (Exception e)
 			{
 				tsTracer.TraceEvent(TraceEventType.Error, 0, "{0}", e);
-				nRC = 2;
+				nRC = (uint)ReturnCode.CriticalError;
 			}
 
 			tsTracer.TraceInformation("[ProcessServerData] <== nRC [{0}]", nRC);
@@ -1217,7 +1217,7 @@ namespace SwUpdates
 			catch (Exception e)
 			{
 				tsTracer.TraceEvent(TraceEventType.Error, 0, "{0}", e);
-				nRC = 2;
+				nRC = (uint)ReturnCode.CriticalError;
 			}
 
 			tsTracer.TraceInformation("[Save] <== nRC [{0}]", nRC);
@@ -1252,7 +1252,7 @@ namespace SwUpdates
 			catch (Exception e)
 			{
 				tsTracer.TraceEvent(TraceEventType.Error, 0, "{0}", e);
-				nRC = 2;
+				nRC = (uint)ReturnCode.CriticalError;
 			}
 
 			tsTracer.TraceInformation("[Start] <== nRC [{0}]", nRC);
@@ -1292,7 +1292,7 @@ namespace SwUpdates
 			catch (Exception e)
 			{
 				tsTracer.TraceEvent(TraceEventType.Error, 0, "{0}", e);
-				nRC = 2;
+				nRC = (uint)ReturnCode.CriticalError;
 			}
 
 			tsTracer.TraceInformation("[Stop] <== nRC [{0}]", nRC);
