@@ -99,18 +99,18 @@ namespace TMachInfo
                             if (argument.Type == 2 && argument.DataLength == SERIALNUM_LEN)
                             {
                                 string sSerialNum = Encoding.ASCII.GetString(argument.Data);
-                                Boolean fSNisZero = false;
+                                Boolean fSNisNonZero = false;
 
-                                for (int index = 0; index < sSerialNum.Length && !fSNisZero; index++)
+                                for (int index = 0; index < sSerialNum.Length && !fSNisNonZero; index++)
                                 {
                                     char ch = sSerialNum[index];
                                     UInt32 uChVal = Convert.ToUInt32(ch);
 
                                     if (uChVal > 0)
-                                        fSNisZero = true;
+                                        fSNisNonZero = true;
                                 }
 
-                                if (!fSNisZero)
+                                if (!fSNisNonZero)
                                 {
                                     battSN = "";
                                 }

@@ -10,17 +10,17 @@ namespace TMachInfo
     public class CCmdGet
     {
 
-        #region Obselete Code
+        #region Obsolete Code
 
         private bool GetVerBIOS(ref string sVer, string sInfoWMI)
         {
             return true;
         }
 
-        #endregion Obselete Code
+        #endregion Obsolete Code
 
 
-        // nNameXPATH may contain one or more XPath Expressions
+        // sNameXPATH may contain one or more XPath Expressions
         public string GetValueWMI(string sNameXPATH, string sInfoWMI_XML)
         {
             String sValue = null;

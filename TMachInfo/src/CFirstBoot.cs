@@ -26,8 +26,8 @@ namespace TMachInfo
         {
             String sDate = "";
 
-            TBIOSCall TBIOSCall = new TBIOSCall();
-            sDate = TBIOSCall.GetFirstBootDate();
+            TBIOSCall biosCall = new TBIOSCall();
+            sDate = biosCall.GetFirstBootDate();
             return sDate;
         }
         private String GetFBDFromFbdSys()

@@ -31,9 +31,9 @@ namespace TMachInfo
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(sQueryWMI);
             xWriter.WriteStartElement(sSectionWin32);
 
-            foreach (ManagementObject shareObject in searcher.Get())
+            foreach (ManagementObject wmiObject in searcher.Get())
             {
-                foreach (PropertyData pdProperty in shareObject.Properties)
+                foreach (PropertyData pdProperty in wmiObject.Properties)
                 {
                     if (pdProperty.Value != null)
                     {
