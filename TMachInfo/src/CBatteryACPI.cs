@@ -30,7 +30,7 @@ namespace TMachInfo
         [StructLayoutAttribute(LayoutKind.Sequential, Pack = 1)]
         public struct TCHCTL_BATTERYINFO
         {
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 28)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SERIALNUM_LEN)]
             public byte[] SerialNumber; /* UIDC - Battery 1 Serial Number & BST - Battery 2 Serial Number */
             public UInt16 CycleCount;	/* STA - Number of cycle */
             public UInt16 TotalDischargeTime; /* TotalDischargeTime */
@@ -93,10 +93,10 @@ namespace TMachInfo
                     {
                         IOBUF_RUN_METHOD_OUTPUT stOut = (IOBUF_RUN_METHOD_OUTPUT)Marshal.PtrToStructure(pBufferOut, typeof(IOBUF_RUN_METHOD_OUTPUT));
 
-                        if (stOut.Output.Count == 6)
+                        if (stOut.Output.Count == ARGUMENTS)
                         {
                             ACPI_METHOD_ARGUMENT argument = stOut.Output.Argument[0];
-                            if (argument.Type == 2 && argument.DataLength == SERIALNUM_LEN)
+                            if (argument.Type == ACPI_METHOD_ARGUMENT_BUFFER && argument.DataLength == SERIALNUM_LEN)
                             {
                                 string sSerialNum = Encoding.ASCII.GetString(argument.Data);
                                 Boolean fSNisNonZero = false;
