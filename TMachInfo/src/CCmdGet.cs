@@ -32,9 +32,7 @@ namespace TMachInfo
 
                 XmlNode node = doc.SelectSingleNode(sNameXPATH);
 
-                String sName = node.Name;
-                String sVal = node.InnerText;
-                sValue = (String)node.InnerText;
+                sValue = node.InnerText;
             }
             catch (Exception)
             {
@@ -59,9 +57,7 @@ namespace TMachInfo
 
                 foreach (XmlNode node in nodes)
                 {
-                    String sName = node.Name;
-                    String sVal = node.InnerText;
-                    sValues[i++] = (String)node.InnerText;
+                    sValues[i++] = node.InnerText;
                 }
             }
             catch (Exception)

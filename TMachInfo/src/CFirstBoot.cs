@@ -24,11 +24,8 @@ namespace TMachInfo
 
         private String GetFBDFromBIOS()
         {
-            String sDate = "";
-
             TBIOSCall biosCall = new TBIOSCall();
-            sDate = biosCall.GetFirstBootDate();
-            return sDate;
+            return biosCall.GetFirstBootDate();
         }
         private String GetFBDFromFbdSys()
         {

@@ -79,7 +79,7 @@ namespace TMachInfo
 			// Turn off the socket error raised when a reply gets an ICMP 'port unreachable'
 			// (WSAECONNRESET on the next receive).
 			// Constants needed to turn off the error
-			const int SIO_UDP_CONNRESET       = unchecked((int)0x80000000 | (int)0x18000000 | 12);
+			const int SIO_UDP_CONNRESET       = unchecked((int)0x80000000 | 0x18000000 | 12);
 			
 			m_Sock.IOControl(SIO_UDP_CONNRESET, new byte[]{Convert.ToByte(false)}, null);
 
