@@ -2232,13 +2232,13 @@ namespace TSS
                            ),
                            "[SaveSettings] NextActionDate");
 
-            uint nPCHM = AccessAgreementAccepted ? (uint)1 : (uint)0;
+            uint nAccessAgreementAccepted = AccessAgreementAccepted ? (uint)1 : (uint)0;
 
             CheckServiceRc(tmi.WriteRegistryDword
                            (
                                 m_csRegKey,
                                 m_csAccessAgreementAccepted,
-                                nPCHM
+                                nAccessAgreementAccepted
                            ),
                            "[SaveSettings] AccessAgreementAccepted");
 
@@ -2499,8 +2499,8 @@ namespace TSS
                         else
                         {
                             // Compute retry interval
-                            double nRetryMinutes = Math.Pow(2, m_nUpdateRetryCount);
-                            m_dtNextActionDate = DateTime.Now.AddHours(nRetryMinutes);
+                            double nRetryHours = Math.Pow(2, m_nUpdateRetryCount);
+                            m_dtNextActionDate = DateTime.Now.AddHours(nRetryHours);
                             SaveSettings();
                         }
                     }

@@ -57,7 +57,7 @@ namespace TSS
             AppDomain currDomain = AppDomain.CurrentDomain;
             currDomain.UnhandledException += new UnhandledExceptionEventHandler(UnhandledExceptionHandler);
 
-            IntPtr currentForegroundWindow = new IntPtr(0xFFFF);
+            IntPtr hWndBroadcast = new IntPtr(0xFFFF);
 
             MainWindow.wm_ShowOrigInstance = NativeMethods.User32.RegisterWindowMessage("TSSForm ShowOrigInstance");
             AddToMessageFilter(MainWindow.wm_ShowOrigInstance);
@@ -123,15 +123,15 @@ namespace TSS
                 // This instance is NOT the first instance so post message to that instance and exit.
                 if (pa.Exit)
                 {
-                    NativeMethods.User32.PostMessage(currentForegroundWindow, MainWindow.wm_ExitOrigInstance, IntPtr.Zero, IntPtr.Zero);
+                    NativeMethods.User32.PostMessage(hWndBroadcast, MainWindow.wm_ExitOrigInstance, IntPtr.Zero, IntPtr.Zero);
                 }
                 else if (pa.RejectAgreement)
                 {
-                    NativeMethods.User32.PostMessage(currentForegroundWindow, MainWindow.wm_RejectAgreement, IntPtr.Zero, IntPtr.Zero);
+                    NativeMethods.User32.PostMessage(hWndBroadcast, MainWindow.wm_RejectAgreement, IntPtr.Zero, IntPtr.Zero);
                 }
                 else if (CheckSessionId())
                 {
-                    NativeMethods.User32.PostMessage(currentForegroundWindow, MainWindow.wm_ShowOrigInstance, IntPtr.Zero, IntPtr.Zero);
+                    NativeMethods.User32.PostMessage(hWndBroadcast, MainWindow.wm_ShowOrigInstance, IntPtr.Zero, IntPtr.Zero);
                 }
                 else
                 {
