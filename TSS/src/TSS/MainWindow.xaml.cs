@@ -957,7 +957,7 @@ namespace TSS
         {
             if (m_aPlugins != null && m_aPluginListItems != null)
             {
-                IComparer cmp = (IComparer)(new myPluginCompareClass());
+                IComparer cmp = new myPluginCompareClass();
                 m_aPlugins.Sort(cmp);
 
                 m_aPluginListItems.Clear();
@@ -1371,8 +1371,7 @@ namespace TSS
 
         public bool Visible()
         {
-            bool bRet = (this.Visibility == Visibility.Visible);
-            return bRet;
+            return (this.Visibility == Visibility.Visible);
         }
 
         /// <summary>
@@ -2658,7 +2657,7 @@ namespace TSS
         {
             Win32Type.DEVMODE tempDM = new Win32Type.DEVMODE();
             Win32Type.EnumDisplaySettings(null, Win32Type.ENUM_CURRENT_SETTINGS, ref tempDM);
-            dDpi = (double)tempDM.dmPelsWidth/(double)SystemParameters.WorkArea.Width*1.0;
+            dDpi = (double)tempDM.dmPelsWidth/SystemParameters.WorkArea.Width*1.0;
             displayArea.Width = tempDM.dmPelsWidth;
             displayArea.Height = tempDM.dmPelsHeight;
         }

@@ -24,8 +24,7 @@ namespace TSS
 
             CMachInfo.ReturnCode rc = mi.ReadRegistry(out nTEWExist,
                 sTEWPath, "TEWExist");
-            bool bRetVal = (rc == CMachInfo.ReturnCode.RC_SUCCESS && nTEWExist == 1);
-            return bRetVal;
+            return (rc == CMachInfo.ReturnCode.RC_SUCCESS && nTEWExist == 1);
         }
 
 

@@ -325,12 +325,11 @@ namespace TSS
             // and message text gives the same value. Title and message are dereferenced directly,
             // so both must be non-null before a message is hashed or stored in a hashed
             // collection.
-            int nVar = (this.OwnerID.GetHashCode() +
+            return (this.OwnerID.GetHashCode() +
                         this.m_sTitle.GetHashCode() +
                         this.m_sMessage.GetHashCode() +
                         this.m_nMessageFlags.GetHashCode() +
                         this.m_nSeverityLevel.GetHashCode());
-            return nVar;
         }
     }
     #endregion

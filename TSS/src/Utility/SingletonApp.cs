@@ -171,8 +171,7 @@ namespace Utility
         {
             string sMutexScope = GetMutexScope(scope);
             string sGuid = typeof(SingletonApp).GUID.ToString("D", CultureInfo.InvariantCulture);
-            string sMutexName = sMutexScope + sGuid + sAppName;
-            return sMutexName;
+            return sMutexScope + sGuid + sAppName;
         }
 
 
