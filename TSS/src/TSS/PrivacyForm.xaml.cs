@@ -60,7 +60,7 @@ namespace TSS
         }
 
         /// <summary>
-        /// If the app own the popup position, we need to get the main window position to calcuate the actual position for popup.
+        /// If the app own the popup position, we need to get the main window position to calculate the actual position for popup.
         /// </summary>
         private void PositionWindow()
         {

@@ -45,7 +45,7 @@ namespace TSS
         #endregion
 
 
-        #region Program Execttion...
+        #region Program Execution...
 
         const string S_EVENT_WAIT_HANDLE = @"Solvimex.LansaDex.Initialize";
         const string S_MUTEX_INITIALIZING = @"Solvimex.LansaDex.Hidden.Initializing";

@@ -4,7 +4,7 @@ namespace TSS
 {
     /// <summary>
     /// support runtime arguments for program execution, including:
-    /// /hide[:<time-in-seconds>] = Instance runs in background hidden mode, and dafaults
+    /// /hide[:<time-in-seconds>] = Instance runs in background hidden mode, and defaults
     /// after the min time duration (in seconds, optional, default to 60 seconds).
     /// /exit = Instance exits after start
     /// /accept | /reject = activate or deactivate TEW

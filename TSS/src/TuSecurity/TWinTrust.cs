@@ -31,7 +31,7 @@ namespace TuSecurity
         public const int ERR_ACCESS = 2;
 
         /// <summary>
-        /// Return code - file size incorect
+        /// Return code - file size incorrect
         /// </summary>
         public const int ERR_SIZE = 3;
 
@@ -61,7 +61,7 @@ namespace TuSecurity
         public const int ERR_NOTOURS = 8;
 
         /// <summary>
-        /// Return code - file cannot be veriried
+        /// Return code - file cannot be verified
         /// </summary>
         public const int ERR_FAIL = 9;
 
